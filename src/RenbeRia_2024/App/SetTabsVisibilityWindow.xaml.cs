@@ -1,0 +1,20 @@
+using ModPlusAPI;
+using ModPlusStyle.Controls;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace RenbeRia.App;
+
+internal partial class SetTabsVisibilityWindow
+{
+    public SetTabsVisibilityWindow()
+    {
+        InitializeComponent();
+        Title = Language.GetItem("RevitDlls", "h15");
+    }
+
+    private void AcceptButton_OnClick(object sender, RoutedEventArgs e)
+    {
+        Close();
+    }
+}
