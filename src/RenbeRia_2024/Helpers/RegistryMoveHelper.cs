@@ -17,7 +17,7 @@ namespace RenbeRia.Helpers
                     return;
                 if (AlreadyMoved())
                 {
-                    Registry.CurrentUser.DeleteSubKey("ModPlus", false);
+                    Registry.CurrentUser.DeleteSubKeyTree("ModPlus", false);
                     return;
                 }
 
@@ -75,7 +75,7 @@ namespace RenbeRia.Helpers
                     }
                 }
 
-                Registry.CurrentUser.DeleteSubKey("ModPlus", false);
+                Registry.CurrentUser.DeleteSubKeyTree("ModPlus", false);
             }
             catch (Exception)
             {

@@ -1,0 +1,61 @@
+// Заглушка Revit API (RevitAPIUI.dll): приложение Revit с интерфейсом. Хост (пример, тесты) вызывает
+// RaiseIdling, чтобы выполнить то, что Revit делает в простое: событие Idling и внешние события.
+namespace Autodesk.Revit.UI
+{
+    using System;
+    using Autodesk.Revit.ApplicationServices;
+    using Autodesk.Revit.UI.Events;
+
+    public enum Result
+    {
+        Failed = -1,
+        Succeeded = 0,
+        Cancelled = 1,
+    }
+
+    public interface IExternalApplication
+    {
+        Result OnStartup(UIControlledApplication application);
+
+        Result OnShutdown(UIControlledApplication application);
+    }
+
+    public class UIApplication
+    {
+        public UIApplication(Application application)
+        {
+            Application = application;
+        }
+
+        public Application Application { get; }
+
+        public event EventHandler<IdlingEventArgs> Idling;
+
+        /// <summary>Простой Revit: событие Idling, затем ожидающие внешние события (только для хоста-заглушки)</summary>
+        public void RaiseIdling()
+        {
+            Idling?.Invoke(this, new IdlingEventArgs());
+            ExternalEvent.ExecutePending(this);
+        }
+    }
+
+    public class UIControlledApplication
+    {
+        public UIControlledApplication(UIApplication uiApplication)
+        {
+            UIApplication = uiApplication;
+            ControlledApplication = new ControlledApplication(uiApplication.Application);
+        }
+
+        /// <summary>Приложение, которое получат обработчики событий (только для хоста-заглушки)</summary>
+        public UIApplication UIApplication { get; }
+
+        public ControlledApplication ControlledApplication { get; }
+
+        public event EventHandler<IdlingEventArgs> Idling
+        {
+            add => UIApplication.Idling += value;
+            remove => UIApplication.Idling -= value;
+        }
+    }
+}

@@ -1,0 +1,54 @@
+namespace RenbeRia.Tests
+{
+    using System.IO;
+    using Autodesk.Revit.ApplicationServices;
+    using Autodesk.Revit.UI;
+    using Microsoft.Win32;
+    using Xunit;
+
+    public class StartupTests
+    {
+        [Fact]
+        public void FailedStartupWritesErrorAndFinishesLog()
+        {
+            TestFolders.UseTemporaryUserData();
+
+            var result = new ModPlus().OnStartup(null);
+
+            Assert.Equal(Result.Failed, result);
+            var log = File.ReadAllText(Path.Combine(ModPlusAPI.Constants.UserDataDirectory, "Logs", "RevitStartup.log"));
+            Assert.Contains("===== Начало загрузки ModPlus", log);
+            Assert.Matches(@"\[Error\] .*OnStartup завершен с результатом Failed", log);
+            Assert.Contains("===== Загрузка ModPlus завершена", log);
+        }
+    
+        [Fact]
+        public void StartupMovesOldRegistryKey()
+        {
+            TestFolders.UseTemporaryUserData();
+            Registry.CurrentUser.DeleteSubKeyTree(@"Software\ModPlus", false);
+            using (var old = Registry.CurrentUser.CreateSubKey(@"ModPlus\Functions\mpTest"))
+            {
+                old.SetValue("OnOff", "true");
+                old.SetValue("Remind", "false");
+                old.SetValue("Other", "x");
+            }
+
+            try
+            {
+                var result = new ModPlus().OnStartup(TestRevit.CreateApplication());
+
+                Assert.Equal(Result.Succeeded, result);
+                Assert.Null(Registry.CurrentUser.OpenSubKey("ModPlus"));
+                using var moved = Registry.CurrentUser.OpenSubKey(@"Software\ModPlus\Plugins\mpTest");
+                Assert.Equal(new[] { "OnOff", "Remind" }, moved.GetValueNames());
+                Assert.Equal("false", moved.GetValue("Remind"));
+            }
+            finally
+            {
+                Registry.CurrentUser.DeleteSubKeyTree("ModPlus", false);
+                Registry.CurrentUser.DeleteSubKeyTree(@"Software\ModPlus", false);
+            }
+        }
+    }
+}
