@@ -10,5 +10,14 @@ namespace RenbeRia.Tests
         {
             return new UIControlledApplication(new UIApplication(new Application("2024", LanguageType.English_USA)));
         }
+
+        /// <summary>Загрузка надстройки, как в Revit: OnStartup и первое событие Idling</summary>
+        public static UIApplication Start()
+        {
+            var application = CreateApplication();
+            new ModPlus().OnStartup(application);
+            application.UIApplication.RaiseIdling();
+            return application.UIApplication;
+        }
     }
 }

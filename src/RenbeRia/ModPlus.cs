@@ -1,8 +1,11 @@
 namespace RenbeRia
 {
     using System;
+    using System.Runtime.CompilerServices;
     using Autodesk.Revit.UI;
     using Autodesk.Revit.UI.Events;
+    using ModPlusAPI;
+    using ModPlusStyle;
     using RenbeRia.Helpers;
     using RenbeRia.Services.Internal;
 
@@ -30,6 +33,32 @@ namespace RenbeRia
         /// Внешнее событие для выполнения действий в контексте Revit API
         /// </summary>
         internal static AutoSaverEvent RevitEvent { get; private set; }
+
+        /// <summary>
+        /// Новогоднее оформление вкладки ModPlus
+        /// </summary>
+        internal static NewYearDecorationService NewYearDecorationService { get; private set; }
+
+        /// <summary>
+        /// Сменилось меню, панели которого показаны на ленте
+        /// </summary>
+        public static event EventHandler SwitchableMenuChanged;
+
+        /// <summary>
+        /// Сообщить открытым окнам ModPlus, что тема оформления плагинов изменилась
+        /// </summary>
+        public static void InvokeThemeChanged()
+        {
+            ThemeManager.ChangeTheme(Variables.PluginStyle);
+        }
+
+        /// <summary>
+        /// Сообщить, что сменилось показанное на ленте меню
+        /// </summary>
+        internal static void InvokeSwitchableMenuChanged()
+        {
+            SwitchableMenuChanged?.Invoke(null, EventArgs.Empty);
+        }
 
         /// <inheritdoc/>
         public Result OnStartup(UIControlledApplication application)
@@ -61,8 +90,31 @@ namespace RenbeRia
             var uiApplication = (UIApplication)sender;
             UiApplication = uiApplication;
             StartupLogger.FirstIdling();
+            RunStage("Значок лицензии", () => LicenseNotifier.Init(uiApplication));
+            RunStage("Новогоднее оформление", () => NewYearDecorationService = new NewYearDecorationService(uiApplication));
+            RunStage("Тема плагинов", () =>
+            {
+                PluginThemeSyncService.SyncWithRevitTheme(UIThemeManager.CurrentTheme == UITheme.Dark);
+                uiApplication.ThemeChanged += (_, _) =>
+                    PluginThemeSyncService.SyncWithRevitTheme(UIThemeManager.CurrentTheme == UITheme.Dark);
+            });
             StartupLogger.Finish();
             uiApplication.Idling -= OnFirstIdling;
+        }
+    
+        /// <summary>
+        /// Этап загрузки: ошибка записывается в журнал и не прерывает остальные этапы
+        /// </summary>
+        private static void RunStage(string stageName, Action action, [CallerMemberName] string memberName = null)
+        {
+            try
+            {
+                StartupLogger.Run(stageName, action, memberName);
+            }
+            catch (Exception)
+            {
+                // записано в журнал загрузки
+            }
         }
     }
 }

@@ -31,6 +31,15 @@ namespace Autodesk.Revit.UI
 
         public event EventHandler<IdlingEventArgs> Idling;
 
+        public event EventHandler<ThemeChangedEventArgs> ThemeChanged;
+
+        /// <summary>Смена темы Revit (только для хоста-заглушки)</summary>
+        public void RaiseThemeChanged(UITheme theme)
+        {
+            UIThemeManager.CurrentTheme = theme;
+            ThemeChanged?.Invoke(this, new ThemeChangedEventArgs());
+        }
+
         /// <summary>Простой Revit: событие Idling, затем ожидающие внешние события (только для хоста-заглушки)</summary>
         public void RaiseIdling()
         {

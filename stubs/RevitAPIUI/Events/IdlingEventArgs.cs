@@ -7,3 +7,12 @@ namespace Autodesk.Revit.UI.Events
     {
     }
 }
+
+namespace Autodesk.Revit.UI.Events
+{
+    using System;
+
+    public class ThemeChangedEventArgs : EventArgs
+    {
+    }
+}

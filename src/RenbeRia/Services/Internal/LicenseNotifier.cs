@@ -3,7 +3,6 @@ namespace RenbeRia.Services.Internal
     using Autodesk.Revit.UI;
     using Autodesk.Revit.UI.Events;
     using Autodesk.Windows;
-    using ModPlusAPI.Interfaces;
     using System;
     using System.Linq;
     using System.Runtime.InteropServices;

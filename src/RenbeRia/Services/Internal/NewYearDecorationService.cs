@@ -159,7 +159,7 @@ namespace RenbeRia.Services.Internal
             try
             {
                 BitmapImage bi;
-                var uri = "pack://application:,,,/ZalteNo;component/Resources/";
+                var uri = "pack://application:,,,/RenbeRia_2024;component/Resources/";
                 if (IsDarkTheme())
                 {
                     if (setDefault)

@@ -1,0 +1,24 @@
+// Замена ModPlusStyle.dll (оформление окон ModPlus): окно, которое принимает тему ModPlus.
+namespace ModPlusStyle.Controls
+{
+    using System.Windows;
+    using System.Windows.Media;
+
+    public class ModPlusWindow : Window
+    {
+        public ModPlusWindow()
+        {
+            ThemeManager.ThemeChanged += OnThemeChanged;
+            Closed += (_, _) => ThemeManager.ThemeChanged -= OnThemeChanged;
+        }
+
+        private void OnThemeChanged(object sender, Theme theme)
+        {
+            Dispatcher.Invoke(() =>
+            {
+                Background = (Brush)new BrushConverter().ConvertFromString(theme.Background);
+                Foreground = (Brush)new BrushConverter().ConvertFromString(theme.Foreground);
+            });
+        }
+    }
+}
