@@ -92,6 +92,7 @@ namespace RenbeRia
             StartupLogger.FirstIdling();
             RunStage("Значок лицензии", () => LicenseNotifier.Init(uiApplication));
             RunStage("Новогоднее оформление", () => NewYearDecorationService = new NewYearDecorationService(uiApplication));
+            RunStage("Скрытие вкладок ленты", () => HideTabsService.Instance.Init(uiApplication));
             RunStage("Тема плагинов", () =>
             {
                 PluginThemeSyncService.SyncWithRevitTheme(UIThemeManager.CurrentTheme == UITheme.Dark);

@@ -4,7 +4,7 @@ namespace Autodesk.Windows
 {
     using System;
     using System.Collections.ObjectModel;
-    using System.Windows.Controls;
+    using System.Windows;
     using System.Windows.Media;
 
     public static class ComponentManager
@@ -28,9 +28,18 @@ namespace Autodesk.Windows
         public RibbonItem Item { get; }
     }
 
-    public class RibbonControl : Control
+    /// <summary>Лента: в заглушке не отрисовывается, поэтому размер не меняется и SizeChanged не возникает</summary>
+    public class RibbonControl : DependencyObject
     {
+        private Delegate _sizeChanged;
+
         public ObservableCollection<RibbonTab> Tabs { get; } = new ObservableCollection<RibbonTab>();
+
+        public event SizeChangedEventHandler SizeChanged
+        {
+            add => _sizeChanged = Delegate.Combine(_sizeChanged, value);
+            remove => _sizeChanged = Delegate.Remove(_sizeChanged, value);
+        }
     }
 
     public class RibbonTab
@@ -64,7 +73,14 @@ namespace Autodesk.Windows
     {
         public string Id { get; set; }
 
-        public ImageSource LargeImage { get; set; }
+        // изображения хранятся как object, чтобы модель ленты загружалась и без WPF (тесты под Mono)
+        private object _largeImage;
+
+        public ImageSource LargeImage
+        {
+            get => (ImageSource)_largeImage;
+            set => _largeImage = value;
+        }
     }
 
     public class RibbonButton : RibbonItem

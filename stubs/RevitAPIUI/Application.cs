@@ -4,6 +4,7 @@ namespace Autodesk.Revit.UI
 {
     using System;
     using Autodesk.Revit.ApplicationServices;
+    using Autodesk.Revit.DB;
     using Autodesk.Revit.UI.Events;
 
     public enum Result
@@ -32,6 +33,18 @@ namespace Autodesk.Revit.UI
         public event EventHandler<IdlingEventArgs> Idling;
 
         public event EventHandler<ThemeChangedEventArgs> ThemeChanged;
+
+        public event EventHandler<ViewActivatedEventArgs> ViewActivated;
+
+        /// <summary>Активный документ; задает хост</summary>
+        public UIDocument ActiveUIDocument { get; set; }
+
+        /// <summary>Активирован вид документа (только для хоста-заглушки)</summary>
+        public void RaiseViewActivated(Document document)
+        {
+            ActiveUIDocument = new UIDocument(document);
+            ViewActivated?.Invoke(this, new ViewActivatedEventArgs(document));
+        }
 
         /// <summary>Смена темы Revit (только для хоста-заглушки)</summary>
         public void RaiseThemeChanged(UITheme theme)

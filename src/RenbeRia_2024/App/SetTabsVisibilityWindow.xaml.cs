@@ -10,7 +10,7 @@ internal partial class SetTabsVisibilityWindow
     public SetTabsVisibilityWindow()
     {
         InitializeComponent();
-        Title = Language.GetItem("RevitDlls", "h15");
+        Title = ModPlusAPI.Language.GetItem("RevitDlls", "h15");
     }
 
     private void AcceptButton_OnClick(object sender, RoutedEventArgs e)

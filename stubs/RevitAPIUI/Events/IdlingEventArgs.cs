@@ -16,3 +16,16 @@ namespace Autodesk.Revit.UI.Events
     {
     }
 }
+
+namespace Autodesk.Revit.UI.Events
+{
+    using System;
+    using Autodesk.Revit.DB;
+
+    public class ViewActivatedEventArgs : EventArgs
+    {
+        public ViewActivatedEventArgs(Document document) => Document = document;
+
+        public Document Document { get; }
+    }
+}
