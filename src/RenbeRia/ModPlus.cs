@@ -35,6 +35,11 @@ namespace RenbeRia
         internal static AutoSaverEvent RevitEvent { get; private set; }
 
         /// <summary>
+        /// Служба автосохранения
+        /// </summary>
+        internal static AutoSaveService AutoSaveService { get; private set; }
+
+        /// <summary>
         /// Новогоднее оформление вкладки ModPlus
         /// </summary>
         internal static NewYearDecorationService NewYearDecorationService { get; private set; }
@@ -70,6 +75,7 @@ namespace RenbeRia
                 UiControlledApplication = application;
                 RevitVersion = application.ControlledApplication.VersionNumber;
                 RevitEvent = new AutoSaverEvent();
+                AutoSaveService = StartupLogger.Run("Служба автосохранения", () => new AutoSaveService(application));
                 application.Idling += OnFirstIdling;
                 return StartupLogger.OnStartupFinished(Result.Succeeded);
             }

@@ -79,5 +79,11 @@ namespace Autodesk.Revit.UI
             add => UIApplication.Idling += value;
             remove => UIApplication.Idling -= value;
         }
+
+        public event EventHandler<ViewActivatedEventArgs> ViewActivated
+        {
+            add => UIApplication.ViewActivated += value;
+            remove => UIApplication.ViewActivated -= value;
+        }
     }
 }

@@ -1364,7 +1364,7 @@ namespace RenbeRia.Services.Internal
 
                 if (files.Count + backupFiles.Count > BackupsCount)
                 {
-                    var rest = backupFiles.Count - files.Count;
+                    var rest = BackupsCount - files.Count;
                     var count = 0;
                     for (int i = backupFiles.Count - 1; i >= 0; i--)
                     {

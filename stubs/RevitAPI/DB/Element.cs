@@ -1,0 +1,87 @@
+// Заглушка Revit API (RevitAPI.dll): элементы модели в памяти.
+namespace Autodesk.Revit.DB
+{
+    using System;
+    using System.Collections;
+    using System.Collections.Generic;
+    using System.Linq;
+
+    public class ElementId : IEquatable<ElementId>, IComparable<ElementId>
+    {
+        public static readonly ElementId InvalidElementId = new ElementId(-1L);
+
+        public ElementId(long id) => Value = id;
+
+        public long Value { get; }
+
+        public int IntegerValue => (int)Value;
+
+        public static bool operator ==(ElementId a, ElementId b) => a?.Value == b?.Value;
+
+        public static bool operator !=(ElementId a, ElementId b) => !(a == b);
+
+        public bool Equals(ElementId other) => other is not null && other.Value == Value;
+
+        public override bool Equals(object obj) => obj is ElementId other && Equals(other);
+
+        public override int GetHashCode() => Value.GetHashCode();
+
+        public int CompareTo(ElementId other) => Value.CompareTo(other.Value);
+
+        public override string ToString() => Value.ToString();
+    }
+
+    public class Element
+    {
+        public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
+
+        public Document Document { get; internal set; }
+
+        public virtual string Name { get; set; } = string.Empty;
+
+        /// <summary>Тип элемента (только для заглушки задается напрямую)</summary>
+        public ElementId TypeId { get; set; } = ElementId.InvalidElementId;
+
+        public ElementId GetTypeId() => TypeId;
+    }
+
+    public class ElementType : Element
+    {
+    }
+
+    /// <summary>Отбор элементов документа</summary>
+    public class FilteredElementCollector : IEnumerable<Element>
+    {
+        private IEnumerable<Element> _elements;
+
+        public FilteredElementCollector(Document document) => _elements = document.Elements;
+
+        public FilteredElementCollector OfClass(Type type)
+        {
+            _elements = _elements.Where(type.IsInstanceOfType).ToList();
+            return this;
+        }
+
+        public IList<Element> ToElements() => _elements.ToList();
+
+        public IEnumerator<Element> GetEnumerator() => _elements.GetEnumerator();
+
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class RevitLinkType : ElementType
+    {
+        /// <summary>Загружена ли связь (только для заглушки задается напрямую)</summary>
+        public bool Loaded { get; set; }
+
+        public static bool IsLoaded(Document document, ElementId typeId) => document.GetElement(typeId) is RevitLinkType { Loaded: true };
+    }
+
+    public class RevitLinkInstance : Element
+    {
+        /// <summary>Документ связи (только для заглушки задается напрямую)</summary>
+        public Document LinkDocument { get; set; }
+
+        public Document GetLinkDocument() => LinkDocument;
+    }
+}
