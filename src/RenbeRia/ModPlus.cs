@@ -2,6 +2,9 @@ namespace RenbeRia
 {
     using System;
     using System.Runtime.CompilerServices;
+    using System.Windows;
+    using System.Windows.Interop;
+    using Autodesk.Revit.ApplicationServices;
     using Autodesk.Revit.UI;
     using Autodesk.Revit.UI.Events;
     using ModPlusAPI;
@@ -30,6 +33,26 @@ namespace RenbeRia
         public static string RevitVersion { get; private set; }
 
         /// <summary>
+        /// Язык интерфейса Revit
+        /// </summary>
+        public static LanguageType RevitLanguageType { get; private set; }
+
+        /// <summary>
+        /// Окно настроек применяет настройки
+        /// </summary>
+        internal static bool IsSettingsApplied { get; set; }
+
+        /// <summary>
+        /// Служба вкладок документов (null, пока не создана)
+        /// </summary>
+        internal static TabsService TabsService { get; private set; }
+
+        /// <summary>
+        /// Служба раскраски заголовка окна Revit
+        /// </summary>
+        internal static TitleColorizeService TitleColorizeService { get; private set; }
+
+        /// <summary>
         /// Внешнее событие для выполнения действий в контексте Revit API
         /// </summary>
         internal static AutoSaverEvent RevitEvent { get; private set; }
@@ -48,6 +71,16 @@ namespace RenbeRia
         /// Сменилось меню, панели которого показаны на ленте
         /// </summary>
         public static event EventHandler SwitchableMenuChanged;
+
+        /// <summary>
+        /// Показать окно модально поверх главного окна Revit
+        /// </summary>
+        /// <param name="window">Окно</param>
+        public static bool? ShowModal(Window window)
+        {
+            new WindowInteropHelper(window).Owner = Autodesk.Windows.ComponentManager.ApplicationWindow;
+            return window.ShowDialog();
+        }
 
         /// <summary>
         /// Сообщить открытым окнам ModPlus, что тема оформления плагинов изменилась
@@ -74,6 +107,7 @@ namespace RenbeRia
                 StartupLogger.Run("Перенос настроек в реестре", RegistryMoveHelper.Move);
                 UiControlledApplication = application;
                 RevitVersion = application.ControlledApplication.VersionNumber;
+                RevitLanguageType = application.ControlledApplication.Language;
                 RevitEvent = new AutoSaverEvent();
                 AutoSaveService = StartupLogger.Run("Служба автосохранения", () => new AutoSaveService(application));
                 application.Idling += OnFirstIdling;
@@ -96,6 +130,12 @@ namespace RenbeRia
             var uiApplication = (UIApplication)sender;
             UiApplication = uiApplication;
             StartupLogger.FirstIdling();
+            RunStage("Раскраска заголовка", () => TitleColorizeService = new TitleColorizeService(uiApplication, UiControlledApplication));
+            RunStage("Вкладки документов", () =>
+            {
+                TabsService = new TabsService(uiApplication, UiControlledApplication);
+                TabsService.Initialize();
+            });
             RunStage("Значок лицензии", () => LicenseNotifier.Init(uiApplication));
             RunStage("Новогоднее оформление", () => NewYearDecorationService = new NewYearDecorationService(uiApplication));
             RunStage("Скрытие вкладок ленты", () => HideTabsService.Instance.Init(uiApplication));

@@ -53,6 +53,11 @@ namespace Autodesk.Revit.UI
             ThemeChanged?.Invoke(this, new ThemeChangedEventArgs());
         }
 
+        /// <summary>Последняя команда Revit, запущенная надстройкой (только для заглушки)</summary>
+        public RevitCommandId PostedCommand { get; private set; }
+
+        public void PostCommand(RevitCommandId commandId) => PostedCommand = commandId;
+
         /// <summary>Простой Revit: событие Idling, затем ожидающие внешние события (только для хоста-заглушки)</summary>
         public void RaiseIdling()
         {

@@ -1,6 +1,8 @@
-// Заглушка Revit API (RevitAPIUI.dll): внешние команды и документ в интерфейсе.
+// Заглушка Revit API (RevitAPIUI.dll): внешние команды, команды Revit и документ в интерфейсе.
 namespace Autodesk.Revit.UI
 {
+    using System.Collections.Generic;
+    using System.Linq;
     using Autodesk.Revit.DB;
 
     public interface IExternalCommand
@@ -20,10 +22,64 @@ namespace Autodesk.Revit.UI
         public UIApplication Application { get; }
     }
 
+    public enum PostableCommand
+    {
+        Create,
+        SwitchWindows,
+        CloseInactiveViews,
+    }
+
+    public class RevitCommandId
+    {
+        private RevitCommandId(string name) => Name = name;
+
+        public string Name { get; }
+
+        public static RevitCommandId LookupPostableCommandId(PostableCommand command) => new RevitCommandId(command.ToString());
+    }
+
+    /// <summary>Документ в интерфейсе: открытые виды и активный вид</summary>
     public class UIDocument
     {
+        private readonly List<UIView> _openViews = new List<UIView>();
+        private View _activeView;
+
         public UIDocument(Document document) => Document = document;
 
         public Document Document { get; }
+
+        public View ActiveView
+        {
+            get => _activeView;
+            set
+            {
+                _activeView = value;
+                if (value != null && _openViews.All(v => v.ViewId != value.Id))
+                    _openViews.Add(new UIView(this, value.Id));
+            }
+        }
+
+        public View ActiveGraphicalView => ActiveView;
+
+        public IList<UIView> GetOpenUIViews() => _openViews.ToList();
+
+        public bool SaveAndClose() => Document.Close(true);
+
+        internal void Remove(UIView view) => _openViews.Remove(view);
+    }
+
+    public class UIView
+    {
+        private readonly UIDocument _document;
+
+        internal UIView(UIDocument document, ElementId viewId)
+        {
+            _document = document;
+            ViewId = viewId;
+        }
+
+        public ElementId ViewId { get; }
+
+        public void Close() => _document.Remove(this);
     }
 }

@@ -38,7 +38,11 @@ namespace Autodesk.Revit.ApplicationServices
 
         public event EventHandler<DocumentOpenedEventArgs> DocumentOpened;
 
+        public event EventHandler<DocumentSavingEventArgs> DocumentSaving;
+
         public event EventHandler<DocumentSavedEventArgs> DocumentSaved;
+
+        public event EventHandler<DocumentSavingAsEventArgs> DocumentSavingAs;
 
         public event EventHandler<DocumentSavedAsEventArgs> DocumentSavedAs;
 
@@ -116,9 +120,11 @@ namespace Autodesk.Revit.ApplicationServices
                     DocumentCreated?.Invoke(this, new DocumentCreatedEventArgs(document));
                     break;
                 case DocumentEvent.Saved:
+                    DocumentSaving?.Invoke(this, new DocumentSavingEventArgs(document));
                     DocumentSaved?.Invoke(this, new DocumentSavedEventArgs(document));
                     break;
                 case DocumentEvent.SavedAs:
+                    DocumentSavingAs?.Invoke(this, new DocumentSavingAsEventArgs(document));
                     DocumentSavedAs?.Invoke(this, new DocumentSavedAsEventArgs(document));
                     break;
                 case DocumentEvent.Closing:

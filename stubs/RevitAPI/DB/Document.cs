@@ -37,6 +37,12 @@ namespace Autodesk.Revit.DB
 
         public bool IsWorkshared { get; set; }
 
+        /// <summary>Путь к центральной модели (только для заглушки задается напрямую)</summary>
+        public string CentralModelPath { get; set; }
+
+        /// <summary>Документ закрыт (только для заглушки)</summary>
+        public bool IsClosed { get; private set; }
+
         /// <summary>Сколько раз документ сохранен (только для заглушки)</summary>
         public int SaveCount { get; private set; }
 
@@ -56,6 +62,21 @@ namespace Autodesk.Revit.DB
         }
 
         public Element GetElement(ElementId id) => _elements.Find(e => e.Id == id);
+
+        public ModelPath GetWorksharingCentralModelPath() => CentralModelPath == null ? null : new ModelPath(CentralModelPath);
+
+        public ModelPath GetCloudModelPath() => new ModelPath(PathName);
+
+        public bool Close(bool saveModified)
+        {
+            if (saveModified)
+                Save();
+            IsClosed = true;
+            Application?.CloseDocument(this);
+            return true;
+        }
+
+        public bool Close() => Close(true);
 
         public void Save()
         {

@@ -62,6 +62,18 @@ namespace Autodesk.Revit.DB
             return this;
         }
 
+        public FilteredElementCollector WhereElementIsNotElementType()
+        {
+            _elements = _elements.Where(e => e is not ElementType).ToList();
+            return this;
+        }
+
+        public FilteredElementCollector WhereElementIsElementType()
+        {
+            _elements = _elements.Where(e => e is ElementType).ToList();
+            return this;
+        }
+
         public IList<Element> ToElements() => _elements.ToList();
 
         public IEnumerator<Element> GetEnumerator() => _elements.GetEnumerator();

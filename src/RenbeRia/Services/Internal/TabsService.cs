@@ -220,7 +220,7 @@ namespace RenbeRia.Services.Internal
                 string s = XamlWriter.Save(_documentPaneControlSourceStyle);
 
                 XElement original = XElement.Parse(s);
-                original.SetAttributeValue(XNamespace.Xmlns + "mpcontrols", "clr-namespace:RenbeRia.Services.Internal;assembly=ZalteNo");
+                original.SetAttributeValue(XNamespace.Xmlns + "mpcontrols", "clr-namespace:RenbeRia.Services.Internal;assembly=RenbeRia_2024");
                 var hiddenButton = original.Descendants().FirstOrDefault(e => e.Attribute("Name")?.Value == "mMenuDropDownButton");
                 hiddenButton?.SetAttributeValue("Visibility", "Collapsed");
                 s = original.ToString();

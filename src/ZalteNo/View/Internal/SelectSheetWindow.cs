@@ -16,7 +16,7 @@ namespace RenbeRia.View.Internal
             IEnumerable<Sheet> sheets)
         {
             this.InitializeComponent();
-            this.Title = Language.GetItem("RevitDlls", "tcm4");
+            this.Title = ModPlusAPI.Language.GetItem("RevitDlls", "tcm4");
             this.LbSheets.ItemsSource = sheets;
         }
 

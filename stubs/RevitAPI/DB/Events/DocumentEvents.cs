@@ -51,6 +51,16 @@ namespace Autodesk.Revit.DB.Events
         public DocumentOpenedEventArgs(Document document) : base(document) { }
     }
 
+    public class DocumentSavingEventArgs : DocumentEventArgs
+    {
+        public DocumentSavingEventArgs(Document document) : base(document) { }
+    }
+
+    public class DocumentSavingAsEventArgs : DocumentEventArgs
+    {
+        public DocumentSavingAsEventArgs(Document document) : base(document) { }
+    }
+
     public class DocumentSavedEventArgs : DocumentEventArgs
     {
         public DocumentSavedEventArgs(Document document) : base(document) { }
