@@ -53,6 +53,16 @@ namespace RenbeRia
         internal static TitleColorizeService TitleColorizeService { get; private set; }
 
         /// <summary>
+        /// Напоминание о сохранении
+        /// </summary>
+        internal static SaveNotifierService SaveNotifierService { get; private set; }
+
+        /// <summary>
+        /// Напоминание о синхронизации
+        /// </summary>
+        internal static SyncNotifierService SyncNotifierService { get; private set; }
+
+        /// <summary>
         /// Внешнее событие для выполнения действий в контексте Revit API
         /// </summary>
         internal static AutoSaverEvent RevitEvent { get; private set; }
@@ -122,6 +132,8 @@ namespace RenbeRia
         /// <inheritdoc/>
         public Result OnShutdown(UIControlledApplication application)
         {
+            SaveNotifierService?.Dispose();
+            SyncNotifierService?.Dispose();
             return Result.Succeeded;
         }
 
@@ -131,6 +143,16 @@ namespace RenbeRia
             UiApplication = uiApplication;
             StartupLogger.FirstIdling();
             RunStage("Раскраска заголовка", () => TitleColorizeService = new TitleColorizeService(uiApplication, UiControlledApplication));
+            RunStage("Напоминание о сохранении", () =>
+            {
+                SaveNotifierService = new SaveNotifierService(uiApplication, UiControlledApplication);
+                SaveNotifierService.Initialize();
+            });
+            RunStage("Напоминание о синхронизации", () =>
+            {
+                SyncNotifierService = new SyncNotifierService(uiApplication, UiControlledApplication);
+                SyncNotifierService.Initialize();
+            });
             RunStage("Вкладки документов", () =>
             {
                 TabsService = new TabsService(uiApplication, UiControlledApplication);
