@@ -4,13 +4,16 @@ namespace RenbeRia
     using System.Runtime.CompilerServices;
     using System.Windows;
     using System.Windows.Interop;
+    using System.Xml.Linq;
     using Autodesk.Revit.ApplicationServices;
     using Autodesk.Revit.UI;
     using Autodesk.Revit.UI.Events;
     using ModPlusAPI;
     using ModPlusStyle;
+    using RenbeRia.App;
     using RenbeRia.Helpers;
     using RenbeRia.Services.Internal;
+    using RenbeRia.Utils.Internal;
 
     /// <summary>
     /// Точка входа надстройки ModPlus в Revit
@@ -31,6 +34,11 @@ namespace RenbeRia
         /// Номер версии Revit
         /// </summary>
         public static string RevitVersion { get; private set; }
+
+        /// <summary>
+        /// Меню ModPlus для Revit (null, если его нет)
+        /// </summary>
+        internal static XElement MenuXElement { get; private set; }
 
         /// <summary>
         /// Язык интерфейса Revit
@@ -119,6 +127,9 @@ namespace RenbeRia
                 RevitVersion = application.ControlledApplication.VersionNumber;
                 RevitLanguageType = application.ControlledApplication.Language;
                 RevitEvent = new AutoSaverEvent();
+                MenuXElement = LoadPluginsUtils.LoadMenu();
+                LoadPluginsUtils.LoadedPlugins = LoadPluginsUtils.LoadPlugins();
+                RunStage("Лента ModPlus", () => RibbonBuilder.CreateRibbon(application));
                 AutoSaveService = StartupLogger.Run("Служба автосохранения", () => new AutoSaveService(application));
                 application.Idling += OnFirstIdling;
                 return StartupLogger.OnStartupFinished(Result.Succeeded);

@@ -15,6 +15,22 @@ namespace ModPlusAPI
         /// <summary>Текущий язык</summary>
         public static string CurrentLanguageName { get; set; } = "ru-RU";
 
+        /// <summary>Языки, для которых сайт ModPlus открывается на русском</summary>
+        public static List<string> RusWebLanguages { get; } = new List<string> { "ru-RU", "uk-UA", "be-BY", "kk-KZ" };
+
+        /// <summary>Локальное имя группы меню (раздел CUI); если его нет - само имя</summary>
+        public static string TryGetCuiLocalGroupName(string groupName) => GetItem("CUI", groupName.ToLower()) is var value &&
+                                                                           value != groupName.ToLower() ? value : groupName;
+
+        /// <summary>Локальное имя плагина или его подкоманды (раздел плагина, ключ LN или LN1, LN2...)</summary>
+        public static string GetPluginLocalName(string pluginName, int commandIndex = 0) => GetPluginItem(pluginName, "LN", commandIndex);
+
+        /// <summary>Краткое описание плагина или его подкоманды (ключ SD)</summary>
+        public static string GetPluginShortDescription(string pluginName, int commandIndex = 0) => GetPluginItem(pluginName, "SD", commandIndex);
+
+        /// <summary>Полное описание плагина или его подкоманды (ключ FD)</summary>
+        public static string GetPluginFullDescription(string pluginName, int commandIndex = 0) => GetPluginItem(pluginName, "FD", commandIndex);
+
         public static string GetItem(string section, string key)
         {
             var value = GetLanguageFile()?.Element(section)?.Element(key)?.Value;
@@ -23,6 +39,12 @@ namespace ModPlusAPI
 
         /// <summary>Общая строка (раздел Common)</summary>
         public static string GetCommonItem(string key) => GetItem("Common", key);
+
+        private static string GetPluginItem(string pluginName, string key, int commandIndex)
+        {
+            var value = GetLanguageFile()?.Element(pluginName)?.Element(commandIndex == 0 ? key : key + commandIndex)?.Value;
+            return string.IsNullOrEmpty(value) ? "Localization error" : value;
+        }
 
         private static XElement GetLanguageFile()
         {

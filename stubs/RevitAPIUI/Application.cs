@@ -3,6 +3,8 @@
 namespace Autodesk.Revit.UI
 {
     using System;
+    using System.Collections.Generic;
+    using System.Linq;
     using Autodesk.Revit.ApplicationServices;
     using Autodesk.Revit.DB;
     using Autodesk.Revit.UI.Events;
@@ -68,6 +70,8 @@ namespace Autodesk.Revit.UI
 
     public class UIControlledApplication
     {
+        private readonly List<RibbonPanel> _panels = new List<RibbonPanel>();
+
         public UIControlledApplication(UIApplication uiApplication)
         {
             UIApplication = uiApplication;
@@ -90,5 +94,30 @@ namespace Autodesk.Revit.UI
             add => UIApplication.ViewActivated += value;
             remove => UIApplication.ViewActivated -= value;
         }
+
+        public event EventHandler<ThemeChangedEventArgs> ThemeChanged
+        {
+            add => UIApplication.ThemeChanged += value;
+            remove => UIApplication.ThemeChanged -= value;
+        }
+
+        public void CreateRibbonTab(string tabName)
+        {
+            if (Autodesk.Windows.ComponentManager.Ribbon.Tabs.Any(t => t.Name == tabName))
+                throw new Autodesk.Revit.Exceptions.ArgumentException($"Вкладка {tabName} уже есть");
+            Autodesk.Windows.ComponentManager.Ribbon.Tabs.Add(new Autodesk.Windows.RibbonTab { Id = tabName, Name = tabName, Title = tabName });
+        }
+
+        public RibbonPanel CreateRibbonPanel(string tabName, string panelName)
+        {
+            var tab = Autodesk.Windows.ComponentManager.Ribbon.Tabs.FirstOrDefault(t => t.Name == tabName)
+                      ?? throw new Autodesk.Revit.Exceptions.ArgumentException($"Нет вкладки {tabName}");
+            var panel = new RibbonPanel(tabName, panelName);
+            tab.Panels.Add(panel.Panel);
+            _panels.Add(panel);
+            return panel;
+        }
+
+        public List<RibbonPanel> GetRibbonPanels(string tabName) => _panels.Where(p => p.TabName == tabName).ToList();
     }
 }

@@ -36,6 +36,9 @@ namespace Autodesk.Revit.UI
         public string Name { get; }
 
         public static RevitCommandId LookupPostableCommandId(PostableCommand command) => new RevitCommandId(command.ToString());
+
+        /// <summary>Команда по идентификатору кнопки ленты; null для пустого идентификатора</summary>
+        public static RevitCommandId LookupCommandId(string name) => string.IsNullOrEmpty(name) ? null : new RevitCommandId(name);
     }
 
     /// <summary>Документ в интерфейсе: открытые виды и активный вид</summary>

@@ -38,3 +38,18 @@ namespace UIFramework
         public IntPtr document;
     }
 }
+
+namespace UIFramework
+{
+    using Autodesk.Windows;
+
+    /// <summary>Выпадающий список ленты Revit</summary>
+    public class RvtRibbonCombo : RibbonCombo
+    {
+    }
+
+    /// <summary>Разделенная кнопка меню Revit</summary>
+    public class RvtMenuSplitButton : RibbonSplitButton
+    {
+    }
+}

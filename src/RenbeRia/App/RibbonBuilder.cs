@@ -1440,32 +1440,32 @@ namespace RenbeRia.App
                 "mpUserInfo",
                 ConvertLName(Language.GetItem(LangItem, "h13")),
                 Assembly.GetExecutingAssembly().Location,
-                "RenbeRia.App.Internal.UserInfoCommand")
+                "RenbeRia.App.UserInfoCommand")
             {
                 LargeImage = GetBitmapImage("pack://application:,,,/RenbeRia_2024;component/Resources/UserInfo_32x32.png")
             };
 
             pushUserInfo.SetContextualHelp(new ContextualHelp(ContextualHelpType.Url, GetHelpUrl("userinfo", "help")));
-            pushUserInfo.AvailabilityClassName = "RenbeRia.App.Internal.RibbonButtonAvailability";
+            pushUserInfo.AvailabilityClassName = "RenbeRia.App.RibbonButtonAvailability";
             ribbonPanel.AddItem(pushUserInfo);
 
             PushButtonData pushSettings = new PushButtonData(
                 "mprSettings",
                 Language.GetCommonItem("settings"),
                 Assembly.GetExecutingAssembly().Location,
-                "RenbeRia.App.Internal.SettingsCommand");
+                "RenbeRia.App.SettingsCommand");
 
             BitmapImage img = GetBitmapImage("pack://application:,,,/RenbeRia_2024;component/Resources/mprSettings_16x16.png");
             pushSettings.Image = img;
             pushSettings.LargeImage = img;
             pushSettings.SetContextualHelp(new ContextualHelp(ContextualHelpType.Url, GetHelpUrl("mpsettings", "help")));
-            pushSettings.AvailabilityClassName = "RenbeRia.App.Internal.RibbonButtonAvailability";
+            pushSettings.AvailabilityClassName = "RenbeRia.App.RibbonButtonAvailability";
 
             PushButtonData pushFeedback = new PushButtonData(
                 "mprFeedback",
                 Language.GetItem("ModPlusAPI", "f1"),
                 Assembly.GetExecutingAssembly().Location,
-                "RenbeRia.App.Internal.FeedbackCommand")
+                "RenbeRia.App.FeedbackCommand")
             {
                 ToolTip = Language.GetItem("ModPlusAPI", "f20"),
                 LongDescription = Language.GetItem("ModPlusAPI", "f21")
@@ -1475,7 +1475,7 @@ namespace RenbeRia.App
             pushFeedback.Image = img;
             pushFeedback.LargeImage = img;
             pushFeedback.SetContextualHelp(new ContextualHelp(ContextualHelpType.Url, GetHelpUrl("feedback", "help")));
-            pushFeedback.AvailabilityClassName = "RenbeRia.App.Internal.RibbonButtonAvailability";
+            pushFeedback.AvailabilityClassName = "RenbeRia.App.RibbonButtonAvailability";
 
             ribbonPanel.AddStackedItems(pushSettings, pushFeedback);
 
@@ -1483,7 +1483,7 @@ namespace RenbeRia.App
                 "mprFavorites",
                 Language.GetItem(LangItem, "h82"),
                 Assembly.GetExecutingAssembly().Location,
-                "RenbeRia.App.Internal.FavoritesCommand")
+                "RenbeRia.App.FavoritesCommand")
             {
                 ToolTip = Language.GetItem(LangItem, "h80")
             };
@@ -1492,13 +1492,13 @@ namespace RenbeRia.App
             pushFavorites.Image = img;
             pushFavorites.LargeImage = img;
             pushFavorites.SetContextualHelp(new ContextualHelp(ContextualHelpType.Url, GetHelpUrlBase() + "/help/revit-services/favorites"));
-            pushFavorites.AvailabilityClassName = "RenbeRia.App.Internal.RibbonButtonAvailability";
+            pushFavorites.AvailabilityClassName = "RenbeRia.App.RibbonButtonAvailability";
 
             PushButtonData pushTVis = new PushButtonData(
                 "mprSetTabsVisibility",
                 Language.GetItem(LangItem, "h15"),
                 Assembly.GetExecutingAssembly().Location,
-                "RenbeRia.App.Internal.SetTabsVisibilityCommand")
+                "RenbeRia.App.SetTabsVisibilityCommand")
             {
                 ToolTip = Language.GetItem(LangItem, "h16")
             };
@@ -1507,7 +1507,7 @@ namespace RenbeRia.App
             pushTVis.Image = img;
             pushTVis.LargeImage = img;
             pushTVis.SetContextualHelp(new ContextualHelp(ContextualHelpType.Url, GetHelpUrlBase() + "/help/revit-services/tabsvisibility"));
-            pushTVis.AvailabilityClassName = "RenbeRia.App.Internal.SetTabsVisibilityAvailability";
+            pushTVis.AvailabilityClassName = "RenbeRia.App.SetTabsVisibilityAvailability";
 
             ribbonPanel.AddStackedItems(pushFavorites, pushTVis);
 
@@ -1804,6 +1804,7 @@ namespace RenbeRia.App
             {
                 ChangePanelsVisibility(e.NewValue.Name);
                 UserConfigFile.SetValue(TabHeaderModeConfigSection, "ChangeableMenuName", e.NewValue.Name, true);
+                ModPlus.InvokeSwitchableMenuChanged();
             }
             catch (Exception exception)
             {

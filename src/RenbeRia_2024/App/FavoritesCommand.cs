@@ -9,7 +9,7 @@ namespace RenbeRia.App;
 
 [Regeneration(RegenerationOption.Manual)]
 [Transaction(TransactionMode.Manual)]
-internal class FavorotesCommand : IExternalCommand
+internal class FavoritesCommand : IExternalCommand
 {
     public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
     {
@@ -20,7 +20,8 @@ internal class FavorotesCommand : IExternalCommand
             ModPlus.ShowModal(win);
             RibbonBuilder.RebuildFavoritesPanel(
                 viewModel.FavoriteCommands,
-                viewModel.HideTextOfSmallButtons);
+                viewModel.HideTextOfSmallButtons,
+                true);
             return Result.Succeeded;
         }
         catch (Exception exception)

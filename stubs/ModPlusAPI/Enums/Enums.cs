@@ -24,3 +24,13 @@ namespace ModPlusAPI.Enums
         Long,
     }
 }
+
+namespace ModPlusAPI.Enums
+{
+    /// <summary>Продукт, для которого работает плагин</summary>
+    public enum SupportedProduct
+    {
+        AutoCAD,
+        Revit,
+    }
+}

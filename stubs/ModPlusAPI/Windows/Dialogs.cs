@@ -11,6 +11,7 @@ namespace ModPlusAPI.Windows
         Question,
         Warning,
         Alert,
+        Close,
     }
 
     public static class MessageBox
@@ -29,7 +30,7 @@ namespace ModPlusAPI.Windows
                 MessageBoxIcon.Information => MessageBoxImage.Information,
                 MessageBoxIcon.Question => MessageBoxImage.Question,
                 MessageBoxIcon.Warning => MessageBoxImage.Warning,
-                MessageBoxIcon.Alert => MessageBoxImage.Error,
+                MessageBoxIcon.Alert or MessageBoxIcon.Close => MessageBoxImage.Error,
                 _ => MessageBoxImage.None,
             };
         }

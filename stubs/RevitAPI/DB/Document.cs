@@ -121,6 +121,19 @@ namespace Autodesk.Revit.Attributes
         ReadOnly = 2,
     }
 
+    public enum RegenerationOption
+    {
+        Manual = 1,
+    }
+
+    [AttributeUsage(AttributeTargets.Class)]
+    public class RegenerationAttribute : Attribute
+    {
+        public RegenerationAttribute(RegenerationOption option) => Option = option;
+
+        public RegenerationOption Option { get; }
+    }
+
     [AttributeUsage(AttributeTargets.Class)]
     public class TransactionAttribute : Attribute
     {

@@ -20,8 +20,8 @@ namespace RenbeRia.App.Internal
             bool isPanelHidden)
         {
             Command = command;
-            PluginName = command.Name;
-            Text = string.IsNullOrEmpty(command.Text) ? command.Name : command.Text;
+            PluginName = command.Id;
+            Text = string.IsNullOrEmpty(command.Text) ? command.Id : command.Text;
             PanelName = panelName;
             Description = description;
             IsAvailable = isAvailable;
