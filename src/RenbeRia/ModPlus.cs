@@ -61,6 +61,11 @@ namespace RenbeRia
         internal static TitleColorizeService TitleColorizeService { get; private set; }
 
         /// <summary>
+        /// Изменение выбранных элементов
+        /// </summary>
+        internal static SelectionMonitor SelectionMonitor { get; private set; }
+
+        /// <summary>
         /// Напоминание о сохранении
         /// </summary>
         internal static SaveNotifierService SaveNotifierService { get; private set; }
@@ -168,6 +173,11 @@ namespace RenbeRia
             {
                 TabsService = new TabsService(uiApplication, UiControlledApplication);
                 TabsService.Initialize();
+            });
+            RunStage("Встроенные команды", () =>
+            {
+                SelectionMonitor = new SelectionMonitor(uiApplication);
+                BuiltInCommandsService.Subscribe();
             });
             RunStage("Значок лицензии", () => LicenseNotifier.Init(uiApplication));
             RunStage("Новогоднее оформление", () => NewYearDecorationService = new NewYearDecorationService(uiApplication));

@@ -231,6 +231,11 @@ namespace Autodesk.Windows
 
     public class RibbonSplitButton : RibbonListButton
     {
+        public RibbonImageSize ListImageSize { get; set; }
+
+        public RibbonSplitButtonListStyle ListStyle { get; set; }
+
+        public bool IsSynchronizedWithCurrentItem { get; set; } = true;
     }
 
     public class RibbonRowPanel : RibbonItem
@@ -288,5 +293,25 @@ namespace Autodesk.Windows
     public class RibbonToolTipBase
     {
         public object Content { get; set; }
+    }
+
+    public class RibbonToolTip : RibbonToolTipBase
+    {
+        public string Title { get; set; }
+
+        public bool IsHelpEnabled { get; set; }
+    }
+
+    public enum RibbonImageSize
+    {
+        Standard,
+        Large,
+    }
+
+    public enum RibbonSplitButtonListStyle
+    {
+        Icon,
+        List,
+        Descriptive,
     }
 }

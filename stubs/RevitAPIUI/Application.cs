@@ -38,8 +38,21 @@ namespace Autodesk.Revit.UI
 
         public event EventHandler<ViewActivatedEventArgs> ViewActivated;
 
+        private UIDocument _activeUIDocument;
+
+        public event EventHandler<SelectionChangedEventArgs> SelectionChanged;
+
         /// <summary>Активный документ; задает хост</summary>
-        public UIDocument ActiveUIDocument { get; set; }
+        public UIDocument ActiveUIDocument
+        {
+            get => _activeUIDocument;
+            set
+            {
+                _activeUIDocument = value;
+                if (value != null)
+                    value.SelectionChanged += d => SelectionChanged?.Invoke(this, new SelectionChangedEventArgs(d.Document, d.Selection.GetElementIds()));
+            }
+        }
 
         /// <summary>Активирован вид документа (только для хоста-заглушки)</summary>
         public void RaiseViewActivated(Document document)

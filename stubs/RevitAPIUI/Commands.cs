@@ -47,7 +47,18 @@ namespace Autodesk.Revit.UI
         private readonly List<UIView> _openViews = new List<UIView>();
         private View _activeView;
 
-        public UIDocument(Document document) => Document = document;
+        public UIDocument(Document document)
+        {
+            Document = document;
+            Selection = new Selection.Selection(this);
+        }
+
+        public Selection.Selection Selection { get; }
+
+        /// <summary>Выбор изменился (только для заглушки; UIApplication передает его дальше)</summary>
+        internal event System.Action<UIDocument> SelectionChanged;
+
+        internal void OnSelectionChanged() => SelectionChanged?.Invoke(this);
 
         public Document Document { get; }
 
@@ -84,5 +95,29 @@ namespace Autodesk.Revit.UI
         public ElementId ViewId { get; }
 
         public void Close() => _document.Remove(this);
+    }
+}
+
+namespace Autodesk.Revit.UI.Selection
+{
+    using System.Collections.Generic;
+    using System.Linq;
+    using Autodesk.Revit.DB;
+
+    /// <summary>Выбранные элементы документа</summary>
+    public class Selection
+    {
+        private readonly UIDocument _uiDocument;
+        private List<ElementId> _ids = new List<ElementId>();
+
+        internal Selection(UIDocument uiDocument) => _uiDocument = uiDocument;
+
+        public ICollection<ElementId> GetElementIds() => _ids.ToList();
+
+        public void SetElementIds(ICollection<ElementId> elementIds)
+        {
+            _ids = elementIds.ToList();
+            _uiDocument.OnSelectionChanged();
+        }
     }
 }

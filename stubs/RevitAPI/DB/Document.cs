@@ -18,6 +18,9 @@ namespace Autodesk.Revit.DB
             DocumentId = ++_lastDocumentId;
         }
 
+        /// <summary>Настройки документа: категории</summary>
+        public Settings Settings { get; } = new Settings();
+
         /// <summary>Приложение, в котором открыт документ</summary>
         public Application Application { get; internal set; }
 

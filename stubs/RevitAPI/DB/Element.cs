@@ -43,6 +43,50 @@ namespace Autodesk.Revit.DB
         public ElementId TypeId { get; set; } = ElementId.InvalidElementId;
 
         public ElementId GetTypeId() => TypeId;
+
+        public Category Category { get; set; }
+
+        public ElementId OwnerViewId { get; set; } = ElementId.InvalidElementId;
+
+        public ElementId GroupId { get; set; } = ElementId.InvalidElementId;
+
+        public ElementId AssemblyInstanceId { get; set; } = ElementId.InvalidElementId;
+
+        public ElementId LevelId { get; set; } = ElementId.InvalidElementId;
+
+        /// <summary>Параметры элемента (только для заглушки задаются напрямую)</summary>
+        public Dictionary<BuiltInParameter, Parameter> BuiltInParameters { get; } = new Dictionary<BuiltInParameter, Parameter>();
+
+        /// <summary>Зависимые элементы (только для заглушки задаются напрямую)</summary>
+        public List<ElementId> DependentElementIds { get; } = new List<ElementId>();
+
+        public Parameter get_Parameter(BuiltInParameter parameter) => BuiltInParameters.TryGetValue(parameter, out var value) ? value : null;
+
+        public IList<ElementId> GetDependentElements(ElementFilter filter) =>
+            DependentElementIds.Where(id => filter == null || filter.PassesFilter(Document.GetElement(id))).ToList();
+    }
+
+    public abstract class ElementFilter
+    {
+        public abstract bool PassesFilter(Element element);
+    }
+
+    public class ElementCategoryFilter : ElementFilter
+    {
+        private readonly BuiltInCategory _category;
+
+        public ElementCategoryFilter(BuiltInCategory category) => _category = category;
+
+        public override bool PassesFilter(Element element) => element?.Category?.BuiltInCategory == _category;
+    }
+
+    public class ElementOwnerViewFilter : ElementFilter
+    {
+        private readonly ElementId _viewId;
+
+        public ElementOwnerViewFilter(ElementId viewId) => _viewId = viewId;
+
+        public override bool PassesFilter(Element element) => element?.OwnerViewId == _viewId;
     }
 
     public class ElementType : Element
@@ -61,6 +105,14 @@ namespace Autodesk.Revit.DB
             _elements = _elements.Where(type.IsInstanceOfType).ToList();
             return this;
         }
+
+        public FilteredElementCollector WherePasses(ElementFilter filter)
+        {
+            _elements = _elements.Where(filter.PassesFilter).ToList();
+            return this;
+        }
+
+        public FilteredElementCollector OfCategory(BuiltInCategory category) => WherePasses(new ElementCategoryFilter(category));
 
         public FilteredElementCollector WhereElementIsNotElementType()
         {
@@ -86,7 +138,16 @@ namespace Autodesk.Revit.DB
         /// <summary>Загружена ли связь (только для заглушки задается напрямую)</summary>
         public bool Loaded { get; set; }
 
+        /// <summary>Путь к файлу связи локальный (только для заглушки задается напрямую)</summary>
+        public bool IsLocalPath { get; set; } = true;
+
         public static bool IsLoaded(Document document, ElementId typeId) => document.GetElement(typeId) is RevitLinkType { Loaded: true };
+
+        public bool IsFromLocalPath() => IsLocalPath;
+
+        public void Reload() => Loaded = true;
+
+        public void Unload(object saveCoordinates) => Loaded = false;
     }
 
     public class RevitLinkInstance : Element

@@ -29,3 +29,26 @@ namespace Autodesk.Revit.UI.Events
         public Document Document { get; }
     }
 }
+
+namespace Autodesk.Revit.UI.Events
+{
+    using System;
+    using System.Collections.Generic;
+    using Autodesk.Revit.DB;
+
+    public class SelectionChangedEventArgs : EventArgs
+    {
+        private readonly Document _document;
+        private readonly HashSet<ElementId> _ids;
+
+        public SelectionChangedEventArgs(Document document, ICollection<ElementId> ids)
+        {
+            _document = document;
+            _ids = new HashSet<ElementId>(ids);
+        }
+
+        public Document GetDocument() => _document;
+
+        public ISet<ElementId> GetSelectedElements() => new HashSet<ElementId>(_ids);
+    }
+}

@@ -29,6 +29,7 @@ namespace RenbeRia.Services.Internal
     using View.Internal;
     using RibbonButton = Autodesk.Windows.RibbonButton;
     using RibbonPanel = Autodesk.Windows.RibbonPanel;
+    using RibbonTab = Autodesk.Windows.RibbonTab;
 
     /// <summary>
     /// Service for working with builtin commands
@@ -918,7 +919,7 @@ namespace RenbeRia.Services.Internal
 
         private static string GetIconBaseUri()
         {
-            return "pack://application:,,,/ZalteNo;component/Resources/BuiltInCommands/";
+            return "pack://application:,,,/RenbeRia_2024;component/Resources/BuiltInCommands/";
         }
 
         private static bool IsDarkTheme()
