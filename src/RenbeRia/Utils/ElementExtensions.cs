@@ -1,5 +1,6 @@
 namespace RenbeRia.Utils
 {
+    using System.Collections.Generic;
     using Autodesk.Revit.DB;
 
     /// <summary>
@@ -17,5 +18,20 @@ namespace RenbeRia.Utils
         /// </summary>
         public static bool Is(this Category category, BuiltInCategory builtInCategory) =>
             category != null && category.BuiltInCategory == builtInCategory;
+
+        /// <summary>
+        /// Идентификатор отрицательный (так обозначены встроенные категории и параметры)
+        /// </summary>
+        public static bool IsNegative(this ElementId id) => id.Value < 0;
+
+        /// <summary>
+        /// Идентификатор - одна из встроенных категорий
+        /// </summary>
+        public static bool IsAnyOf(this ElementId id, List<BuiltInCategory> builtInCategories) => builtInCategories.Contains(id.ToBuiltInCategory());
+
+        /// <summary>
+        /// Встроенная категория с этим идентификатором
+        /// </summary>
+        public static BuiltInCategory ToBuiltInCategory(this ElementId id) => (BuiltInCategory)id.Value;
     }
 }

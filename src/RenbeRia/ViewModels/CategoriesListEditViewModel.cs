@@ -12,6 +12,7 @@ using ModPlusAPI;
 using ModPlusAPI.IO;
 using ModPlusAPI.Mvvm;
 using ModPlusAPI.Services;
+using CategorySet = RenbeRia.Models.CategorySet;
 
 namespace RenbeRia.ViewModels
 {

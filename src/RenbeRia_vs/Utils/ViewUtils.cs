@@ -4,6 +4,8 @@ using Autodesk.Revit.DB.Mechanical;
 
 namespace RenbeRia.Utils
 {
+    using View = Autodesk.Revit.DB.View;
+
     /// <summary>
     /// Вспомогательный класс для объектов вида
     /// </summary>

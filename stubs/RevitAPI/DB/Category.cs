@@ -77,6 +77,13 @@ namespace Autodesk.Revit.DB
         public IEnumerator GetEnumerator() => _categories.GetEnumerator();
     }
 
+    /// <summary>Подписи встроенных категорий: в заглушке - имя категории без префикса OST_</summary>
+    public static class LabelUtils
+    {
+        public static string GetLabelFor(BuiltInCategory builtInCategory) =>
+            System.Enum.IsDefined(typeof(BuiltInCategory), builtInCategory) ? builtInCategory.ToString().Replace("OST_", string.Empty) : string.Empty;
+    }
+
     public class Settings
     {
         /// <summary>Категории документа</summary>
@@ -126,6 +133,13 @@ namespace Autodesk.Revit.DB
         public string Name { get; }
 
         public StorageType StorageType { get; }
+
+        public Definition Definition { get; set; }
+
+        /// <summary>Единицы значения (только для заглушки задаются напрямую)</summary>
+        public ForgeTypeId UnitTypeId { get; set; } = Autodesk.Revit.DB.UnitTypeId.Feet;
+
+        public ForgeTypeId GetUnitTypeId() => UnitTypeId;
 
         public bool IsReadOnly { get; set; }
 

@@ -60,7 +60,12 @@ namespace Autodesk.Revit.DB
         /// <summary>Зависимые элементы (только для заглушки задаются напрямую)</summary>
         public List<ElementId> DependentElementIds { get; } = new List<ElementId>();
 
+        /// <summary>Параметры элемента по определению (только для заглушки задаются напрямую)</summary>
+        public List<Parameter> Parameters { get; } = new List<Parameter>();
+
         public Parameter get_Parameter(BuiltInParameter parameter) => BuiltInParameters.TryGetValue(parameter, out var value) ? value : null;
+
+        public Parameter get_Parameter(Definition definition) => Parameters.Find(p => p.Definition == definition);
 
         public IList<ElementId> GetDependentElements(ElementFilter filter) =>
             DependentElementIds.Where(id => filter == null || filter.PassesFilter(Document.GetElement(id))).ToList();
@@ -99,6 +104,10 @@ namespace Autodesk.Revit.DB
         private IEnumerable<Element> _elements;
 
         public FilteredElementCollector(Document document) => _elements = document.Elements;
+
+        /// <summary>Элементы вида: элементы модели и принадлежащие виду</summary>
+        public FilteredElementCollector(Document document, ElementId viewId) =>
+            _elements = document.Elements.Where(e => e.OwnerViewId == viewId || e.OwnerViewId == ElementId.InvalidElementId).ToList();
 
         public FilteredElementCollector OfClass(Type type)
         {

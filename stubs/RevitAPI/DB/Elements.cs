@@ -35,6 +35,8 @@ namespace Autodesk.Revit.DB
     {
         public double Elevation { get; set; }
 
+        public double ProjectElevation { get; set; }
+
         public Reference GetPlaneReference() => new Reference(this);
     }
 
@@ -122,6 +124,8 @@ namespace Autodesk.Revit.DB
 
         public Reference HostFace { get; set; }
 
+        public MEPModel MEPModel { get; set; }
+
         public FamilySymbol Symbol { get; set; }
 
         public ICollection<ElementId> GetSubComponentIds() => SubComponentIds.ToList();
@@ -163,6 +167,8 @@ namespace Autodesk.Revit.DB
         public Reference(Element element) => ElementId = element.Id;
 
         public ElementId ElementId { get; }
+
+        public string ConvertToStableRepresentation(Document document) => $"{ElementId}";
     }
 
     public class ReferenceArray : IEnumerable
@@ -338,6 +344,12 @@ namespace Autodesk.Revit.DB
     /// <summary>Транзакция: в заглушке изменения применяются сразу, откат не поддерживается</summary>
     public class Transaction : System.IDisposable
     {
+        private FailureHandlingOptions _failureHandlingOptions = new FailureHandlingOptions();
+
+        public FailureHandlingOptions GetFailureHandlingOptions() => _failureHandlingOptions;
+
+        public void SetFailureHandlingOptions(FailureHandlingOptions options) => _failureHandlingOptions = options;
+
         public Transaction(Document document, string name)
         {
             Document = document;

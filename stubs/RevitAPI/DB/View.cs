@@ -67,6 +67,8 @@ namespace Autodesk.Revit.DB
 
         public SketchPlane SketchPlane { get; set; }
 
+        public Level GenLevel { get; set; }
+
         public bool IsActiveWorkPlaneShown { get; private set; }
 
         public ElementId GetPrimaryViewId() => PrimaryViewId;
@@ -91,8 +93,14 @@ namespace Autodesk.Revit.DB
         public View3D() => ViewType = ViewType.ThreeD;
     }
 
+    public class TableView : View
+    {
+    }
+
     public class ViewFamilyType : ElementType
     {
+        public string FamilyName { get; set; }
+
         public ViewFamily ViewFamily { get; set; }
     }
 
@@ -116,7 +124,7 @@ namespace Autodesk.Revit.DB
         public string SheetNumber { get; set; }
     }
 
-    public class ViewSchedule : View
+    public class ViewSchedule : TableView
     {
         public ViewSchedule() => ViewType = ViewType.Schedule;
     }

@@ -8,6 +8,8 @@ using RenbeRia.Utils.Internal;
 
 namespace RenbeRia.Utils
 {
+    using View = Autodesk.Revit.DB.View;
+
     public static class BrowserOrganizationExtensions
     {
         public static IList<ElementId> GetSortingPath(this BrowserOrganization organization)
