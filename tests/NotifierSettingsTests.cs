@@ -27,5 +27,19 @@ namespace RenbeRia.Tests
             Assert.Equal((true, true, 30, false, false), (sync.Notify, sync.UseOrangeNotifier, sync.OrangeNotifierInterval, sync.UseRedNotifier, sync.UseGreenNotifier));
             Assert.True(sync.IsSetByOrganizationSettings);
         }
+    
+        [Fact]
+        public void ReminderSettingsAppliedFromSettingsWindowAreReadBackUnlessSetByOrganization()
+        {
+            TestFolders.UseTemporaryUserData();
+            TestRevit.Start();
+            var service = ModPlus.SyncNotifierService;
+
+            service.SaveSettings(new SyncNotifierSettings { Notify = true, UseRedNotifier = true, RedNotifierInterval = 60 });
+            service.SaveSettings(new SyncNotifierSettings { Notify = false, IsSetByOrganizationSettings = true });
+
+            var loaded = service.LoadSettings();
+            Assert.Equal((true, true, 60), (loaded.Notify, loaded.UseRedNotifier, loaded.RedNotifierInterval));
+        }
     }
 }

@@ -37,6 +37,21 @@ namespace ModPlusAPI
             return string.IsNullOrEmpty(value) ? key : value;
         }
 
+        /// <summary>
+        /// Строки языкового файла для привязок XAML: поставщикам XmlDataProvider из ресурсов (обычно Lang с
+        /// XPath="ModPlus/Раздел") задается текущий языковой файл, например
+        /// Text="{Binding Source={StaticResource Lang}, XPath=h1}"
+        /// </summary>
+        public static void SetLanguageProviderForResourceDictionary(System.Windows.ResourceDictionary resources)
+        {
+            foreach (var provider in resources.Values.OfType<System.Windows.Data.XmlDataProvider>())
+            {
+                var document = new System.Xml.XmlDocument();
+                document.LoadXml((GetLanguageFile() ?? new XElement("ModPlus")).ToString());
+                provider.Document = document;
+            }
+        }
+
         /// <summary>Общая строка (раздел Common)</summary>
         public static string GetCommonItem(string key) => GetItem("Common", key);
 

@@ -172,3 +172,23 @@ namespace Autodesk.Revit.DB
         }
     }
 }
+
+namespace Autodesk.Revit.DB
+{
+    /// <summary>Цвет Revit (RGB)</summary>
+    public class Color
+    {
+        public Color(byte red, byte green, byte blue)
+        {
+            Red = red;
+            Green = green;
+            Blue = blue;
+        }
+
+        public byte Red { get; }
+
+        public byte Green { get; }
+
+        public byte Blue { get; }
+    }
+}

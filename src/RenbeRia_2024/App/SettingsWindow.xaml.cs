@@ -1,0 +1,14 @@
+namespace RenbeRia.App;
+
+/// <summary>
+/// Окно настроек надстройки
+/// </summary>
+internal partial class SettingsWindow
+{
+    public SettingsWindow()
+    {
+        InitializeComponent();
+        Title = ModPlusAPI.Language.GetCommonItem("settings");
+        ModPlusAPI.Language.SetLanguageProviderForResourceDictionary(Resources);
+    }
+}
