@@ -29,6 +29,43 @@ namespace RenbeRia.Tests
             Assert.Equal(1, document.SaveCount);
         }
 
+        [Fact]
+        public void ReadOnlyDocumentIsNotSaved()
+        {
+            var folder = TestFolders.UseTemporaryUserData();
+            UserConfigFile.SetValue("Revit", "IsEnabledAutoSaver", "True", true);
+            UserConfigFile.SetValue("Revit", "AutoSaveInterval", "0", true);
+            var uiApplication = TestRevit.Start();
+            File.WriteAllText(Path.Combine(folder, "Model.rvt"), "model");
+            var document = uiApplication.Application.OpenDocument(new Document("Model", Path.Combine(folder, "Model.rvt")) { IsReadOnly = true });
+            uiApplication.ActiveUIDocument = new UIDocument(document);
+
+            uiApplication.Application.ChangeDocument(document);
+            for (var i = 0; i < 15; i++)
+            {
+                uiApplication.RaiseIdling();
+                System.Threading.Thread.Sleep(100);
+            }
+
+            Assert.Equal(0, document.SaveCount);
+        }
+
+        [Fact]
+        public void OrganizationSettingsInRangeOverrideUserSettings()
+        {
+            var folder = TestFolders.UseTemporaryUserData();
+            UserConfigFile.SetValue("Revit", "AutoSaveInterval", "30", true);
+            UserConfigFile.SetValue("Revit", "BackupsCount", "7", true);
+            File.WriteAllText(
+                Path.Combine(folder, "OrganizationConfig.xml"),
+                "<Config><AutoSaveService><Interval>10</Interval><BackupsCount>500</BackupsCount></AutoSaveService></Config>");
+
+            TestRevit.Start();
+
+            var service = ModPlus.AutoSaveService;
+            Assert.Equal((10, false, 7, true), (service.Interval, service.IsEnabledChangeInterval, service.BackupsCount, service.IsEnabledChangeBackupsCount));
+        }
+
         private static Document OpenModel(UIApplication uiApplication, string pathName)
         {
             File.WriteAllText(pathName, "model");

@@ -46,6 +46,19 @@ namespace RenbeRia.Tests
             Assert.Equal(new[] { "Architecture" }, VisibleTabs());
         }
 
+        [Fact]
+        public void TabsVisibilityIsAvailableOnlyInProjects()
+        {
+            var uiApplication = StartWithTabs();
+            var availability = new SetTabsVisibilityAvailability();
+
+            Assert.False(availability.IsCommandAvailable(uiApplication, null));
+            uiApplication.ActiveUIDocument = new Autodesk.Revit.UI.UIDocument(new Document("Family", isFamilyDocument: true));
+            Assert.False(availability.IsCommandAvailable(uiApplication, null));
+            uiApplication.ActiveUIDocument = new Autodesk.Revit.UI.UIDocument(new Document("Project"));
+            Assert.True(availability.IsCommandAvailable(uiApplication, null));
+        }
+
         private static Autodesk.Revit.UI.UIApplication StartWithTabs(params string[] ids)
         {
             TestFolders.UseTemporaryUserData();
