@@ -20,9 +20,6 @@ namespace Autodesk.Windows
         public static IntPtr ApplicationWindow { get; set; }
 
         public static event EventHandler<RibbonItemEventArgs> ItemInitialized;
-
-        /// <summary>Элемент ленты создан (вызывает хост)</summary>
-        public static void RaiseItemInitialized(RibbonItem item) => ItemInitialized?.Invoke(null, new RibbonItemEventArgs(item));
     }
 
     public class RibbonItemEventArgs : EventArgs
@@ -135,8 +132,6 @@ namespace Autodesk.Windows
 
         public object ToolTip { get; set; }
 
-        public object Tag { get; set; }
-
         public bool ShowText { get; set; } = true;
 
         public bool ShowImage { get; set; } = true;
@@ -186,8 +181,6 @@ namespace Autodesk.Windows
     public class RibbonCommandItem : RibbonItem
     {
         public ICommand CommandHandler { get; set; }
-
-        public object CommandParameter { get; set; }
     }
 
     public class RibbonButton : RibbonCommandItem
@@ -251,10 +244,6 @@ namespace Autodesk.Windows
     }
 
     public class RibbonRowBreak : RibbonItem
-    {
-    }
-
-    public class RibbonSeparator : RibbonItem
     {
     }
 

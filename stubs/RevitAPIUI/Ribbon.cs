@@ -104,20 +104,15 @@ namespace Autodesk.Revit.UI
         internal RibbonItem(RibbonItemData data, Autodesk.Windows.RibbonItem item)
         {
             Name = data.Name;
-            ItemText = data.Text;
             ToolTip = data.ToolTip;
             Item = item;
         }
 
         public string Name { get; }
 
-        public string ItemText { get; set; }
-
         public string ToolTip { get; set; }
 
         public bool Visible { get; set; } = true;
-
-        public bool Enabled { get; set; } = true;
 
         /// <summary>Элемент ленты AdWindows</summary>
         internal Autodesk.Windows.RibbonItem Item { get; }
@@ -145,22 +140,12 @@ namespace Autodesk.Revit.UI
         {
         }
 
-        public PushButton CurrentButton => Items.FirstOrDefault();
-
-        public bool IsSynchronizedWithCurrentItem { get; set; } = true;
-
-        internal List<PushButton> Items { get; } = new List<PushButton>();
-
         public PushButton AddPushButton(PushButtonData data)
         {
             var item = RibbonPanel.CreateButton(data);
             ((RibbonSplitButton)Item).Items.Add(item);
-            var button = new PushButton(data, item);
-            Items.Add(button);
-            return button;
+            return new PushButton(data, item);
         }
-
-        public IList<PushButton> GetItems() => Items.ToList();
     }
 
     public class ComboBoxMember : RibbonItem
@@ -235,8 +220,6 @@ namespace Autodesk.Revit.UI
 
         public bool Visible { get; set; } = true;
 
-        public bool Enabled { get; set; } = true;
-
         internal string TabName { get; }
 
         /// <summary>Панель ленты AdWindows</summary>
@@ -253,10 +236,6 @@ namespace Autodesk.Revit.UI
 
         public IList<RibbonItem> AddStackedItems(RibbonItemData item1, RibbonItemData item2, RibbonItemData item3) => AddStacked(item1, item2, item3);
 
-        public void AddSeparator() => Panel.Source.Items.Add(new RibbonSeparator());
-
-        public IList<RibbonItem> GetItems() => _items.ToList();
-
         internal static RibbonButton CreateButton(ButtonData data)
         {
             return new RibbonButton
@@ -270,8 +249,6 @@ namespace Autodesk.Revit.UI
                 Description = data.LongDescription,
             };
         }
-
-        private readonly List<RibbonItem> _items = new List<RibbonItem>();
 
         private IList<RibbonItem> AddStacked(params RibbonItemData[] data)
         {
@@ -297,7 +274,6 @@ namespace Autodesk.Revit.UI
                 ComboBoxData combo => new ComboBox(combo, new UIFramework.RvtRibbonCombo { Id = $"CustomCtrl_%CustomCtrl_%{combo.Name}" }),
                 _ => throw new ArgumentException(data.GetType().Name),
             };
-            _items.Add(item);
             return item;
         }
     }

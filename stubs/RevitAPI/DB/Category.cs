@@ -51,8 +51,6 @@ namespace Autodesk.Revit.DB
 
         public CategoryType CategoryType { get; set; } = CategoryType.Model;
 
-        public Category Parent { get; set; }
-
         public bool AllowsBoundParameters { get; set; } = true;
 
         public CategoryNameMap SubCategories { get; } = new CategoryNameMap();
@@ -141,8 +139,6 @@ namespace Autodesk.Revit.DB
 
         public ForgeTypeId GetUnitTypeId() => UnitTypeId;
 
-        public bool IsReadOnly { get; set; }
-
         public bool HasValue => _value != null;
 
         public ElementId AsElementId() => _value as ElementId ?? ElementId.InvalidElementId;
@@ -165,7 +161,7 @@ namespace Autodesk.Revit.DB
 
         private bool SetValue(StorageType storageType, object value)
         {
-            if (IsReadOnly || storageType != StorageType)
+            if (storageType != StorageType)
                 return false;
             _value = value;
             return true;

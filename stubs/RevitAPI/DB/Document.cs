@@ -43,9 +43,6 @@ namespace Autodesk.Revit.DB
         /// <summary>Путь к центральной модели (только для заглушки задается напрямую)</summary>
         public string CentralModelPath { get; set; }
 
-        /// <summary>Документ закрыт (только для заглушки)</summary>
-        public bool IsClosed { get; private set; }
-
         /// <summary>Сколько раз документ сохранен (только для заглушки)</summary>
         public int SaveCount { get; private set; }
 
@@ -74,7 +71,6 @@ namespace Autodesk.Revit.DB
         {
             if (saveModified)
                 Save();
-            IsClosed = true;
             Application?.CloseDocument(this);
             return true;
         }

@@ -14,8 +14,6 @@ namespace Autodesk.Revit.DB
 
         public long Value { get; }
 
-        public int IntegerValue => (int)Value;
-
         public static bool operator ==(ElementId a, ElementId b) => a?.Value == b?.Value;
 
         public static bool operator !=(ElementId a, ElementId b) => !(a == b);
@@ -134,8 +132,6 @@ namespace Autodesk.Revit.DB
             _elements = _elements.Where(e => e is ElementType).ToList();
             return this;
         }
-
-        public IList<Element> ToElements() => _elements.ToList();
 
         public IEnumerator<Element> GetEnumerator() => _elements.GetEnumerator();
 

@@ -110,10 +110,6 @@ namespace Autodesk.Revit.DB
         public IEnumerator GetEnumerator() => _grids.GetEnumerator();
     }
 
-    public class FamilySymbol : ElementType
-    {
-    }
-
     public class FamilyInstance : Element
     {
         public List<ElementId> SubComponentIds { get; } = new List<ElementId>();
@@ -125,8 +121,6 @@ namespace Autodesk.Revit.DB
         public Reference HostFace { get; set; }
 
         public MEPModel MEPModel { get; set; }
-
-        public FamilySymbol Symbol { get; set; }
 
         public ICollection<ElementId> GetSubComponentIds() => SubComponentIds.ToList();
     }

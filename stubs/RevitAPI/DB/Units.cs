@@ -27,8 +27,6 @@ namespace Autodesk.Revit.DB
         public static ForgeTypeId Meters { get; } = new ForgeTypeId("autodesk.unit.unit:meters");
 
         public static ForgeTypeId Feet { get; } = new ForgeTypeId("autodesk.unit.unit:feet");
-
-        public static ForgeTypeId Degrees { get; } = new ForgeTypeId("autodesk.unit.unit:degrees");
     }
 
     public static class SpecTypeId
@@ -37,8 +35,6 @@ namespace Autodesk.Revit.DB
         {
             public static ForgeTypeId YesNo { get; } = new ForgeTypeId("autodesk.spec.aec:bool");
         }
-
-        public static ForgeTypeId Length { get; } = new ForgeTypeId("autodesk.spec.aec:length");
     }
 
     public static class UnitUtils
@@ -53,8 +49,6 @@ namespace Autodesk.Revit.DB
                 return 304.8;
             if (unitTypeId == UnitTypeId.Meters)
                 return 0.3048;
-            if (unitTypeId == UnitTypeId.Degrees)
-                return 180 / Math.PI;
             return 1;
         }
     }

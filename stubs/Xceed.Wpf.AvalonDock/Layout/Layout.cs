@@ -14,8 +14,6 @@ namespace Xceed.Wpf.AvalonDock.Layout
 
         public object ToolTip { get; set; }
 
-        public string Title { get; set; }
-
         public ILayoutContainer Parent { get; internal set; }
     }
 

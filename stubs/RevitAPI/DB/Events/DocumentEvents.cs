@@ -12,8 +12,6 @@ namespace Autodesk.Revit.DB.Events
 
     public class RevitAPIEventArgs : EventArgs
     {
-        public bool Cancellable { get; protected set; }
-
         public bool IsCancelled() => false;
     }
 
