@@ -19,12 +19,24 @@ namespace RenbeRia.Tests
             var document = OpenModel(uiApplication, Path.Combine(folder, "Model.rvt"));
 
             uiApplication.Application.ChangeDocument(document);
-            var stopwatch = Stopwatch.StartNew();
-            while (document.SaveCount == 0 && stopwatch.ElapsedMilliseconds < 10000)
-            {
-                uiApplication.RaiseIdling();
-                System.Threading.Thread.Sleep(100);
-            }
+            WaitForSave(uiApplication, document);
+
+            Assert.Equal(1, document.SaveCount);
+        }
+
+        [Fact]
+        public void AutoSaveTurnedOnAfterStartSavesOpenModel()
+        {
+            var folder = TestFolders.UseTemporaryUserData();
+            UserConfigFile.SetValue("Revit", "IsEnabledAutoSaver", "False", true);
+            UserConfigFile.SetValue("Revit", "AutoSaveInterval", "0", true);
+            var uiApplication = TestRevit.Start();
+            var document = OpenModel(uiApplication, Path.Combine(folder, "Model.rvt"));
+            uiApplication.Application.ChangeDocument(document);
+
+            ModPlus.AutoSaveService.IsEnabledAutosave = true;
+            uiApplication.Application.ChangeDocument(document);
+            WaitForSave(uiApplication, document);
 
             Assert.Equal(1, document.SaveCount);
         }
@@ -64,6 +76,16 @@ namespace RenbeRia.Tests
 
             var service = ModPlus.AutoSaveService;
             Assert.Equal((10, false, 7, true), (service.Interval, service.IsEnabledChangeInterval, service.BackupsCount, service.IsEnabledChangeBackupsCount));
+        }
+
+        private static void WaitForSave(UIApplication uiApplication, Document document)
+        {
+            var stopwatch = Stopwatch.StartNew();
+            while (document.SaveCount == 0 && stopwatch.ElapsedMilliseconds < 10000)
+            {
+                uiApplication.RaiseIdling();
+                System.Threading.Thread.Sleep(100);
+            }
         }
 
         private static Document OpenModel(UIApplication uiApplication, string pathName)

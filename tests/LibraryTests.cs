@@ -61,6 +61,7 @@ namespace RenbeRia.Tests
         [Fact]
         public void CategoriesEditorCountsFiltersAndChecksByTypeGroup()
         {
+            TestFolders.UseTemporaryUserData();
             var uiApplication = TestRevit.Start();
             var document = new Document("Project");
             foreach (var (category, type, bindable) in new[]
@@ -95,6 +96,23 @@ namespace RenbeRia.Tests
             editor.TypeFilters[0].IsActive = true;
             editor.SearchText = "oo";
             Assert.Equal(new[] { "Floors", "Roofs" }, editor.Categories.Where(c => c.IsVisible).Select(c => c.DisplayName).OrderBy(n => n));
+        }
+
+        [Fact]
+        public void CategoriesEditorReadsBackSavedSet()
+        {
+            var folder = TestFolders.UseTemporaryUserData();
+            var source = new[] { BuiltInCategory.OST_Walls, BuiltInCategory.OST_Floors }.Select(c => new RevitBuiltInCategory(c)).ToList();
+            var editor = new CategoriesListEditViewModel(_ => { }, _ => { }, source.Take(1), source) { RelatedPlugin = "mprTest" };
+            editor.NewSetName = "Walls only";
+            editor.SaveAsPluginSetCommand.Execute(null);
+
+            var reopened = new CategoriesListEditViewModel(_ => { }, _ => { }, null, source) { RelatedPlugin = "mprTest" };
+            var set = Assert.Single(reopened.CategorySets);
+
+            Assert.True(System.IO.File.Exists(System.IO.Path.Combine(folder, "CategorySets.xml")));
+            Assert.Equal(("Walls only", "mprTest", BuiltInCategory.OST_Walls), (set.Name, set.RelatedPlugin, set.BuiltInCategories.Single()));
+            Assert.Empty(new CategoriesListEditViewModel(_ => { }, _ => { }, null, source) { RelatedPlugin = "mprOther" }.CategorySets);
         }
 
         [Fact]

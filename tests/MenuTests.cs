@@ -17,7 +17,8 @@ namespace RenbeRia.Tests
             File.WriteAllText(
                 Path.Combine(folder, "mpPluginsRevit.xml"),
                 "<ArrayOfLoadedPlugin><LoadedPlugin><Name>mprSheets</Name><FullClassName>mprSheets.Command</FullClassName>" +
-                "<SubPluginsNames><string>mprSheetsNumber</string></SubPluginsNames><BuildByOrder>true</BuildByOrder>" +
+                "<SubPluginsNames><string>mprSheetsNumber</string></SubPluginsNames><SubClassNames><string>mprSheets.NumberCommand</string></SubClassNames>" +
+                "<SubSmallIconsUrl><string /></SubSmallIconsUrl><SubBigIconsUrl><string /></SubBigIconsUrl><SubHelpImages><string /></SubHelpImages><BuildByOrder>true</BuildByOrder>" +
                 "<SubCommandsOrder><int>1</int></SubCommandsOrder></LoadedPlugin></ArrayOfLoadedPlugin>");
 
             TestRevit.Start();

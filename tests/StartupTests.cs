@@ -1,6 +1,8 @@
 namespace RenbeRia.Tests
 {
+    using System.Diagnostics;
     using System.IO;
+    using System.Linq;
     using Autodesk.Revit.ApplicationServices;
     using Autodesk.Revit.UI;
     using Microsoft.Win32;
@@ -23,7 +25,7 @@ namespace RenbeRia.Tests
         }
     
         [Fact]
-        public void StartupMovesOldRegistryKey()
+        public void StartupMovesOldRegistryKeyAndLabelsLogWithRevitVersion()
         {
             TestFolders.UseTemporaryUserData();
             Registry.CurrentUser.DeleteSubKeyTree(@"Software\ModPlus", false);
@@ -36,9 +38,12 @@ namespace RenbeRia.Tests
 
             try
             {
-                var result = new ModPlus().OnStartup(TestRevit.CreateApplication());
+                // другая версия, чем у прочих тестов: метка журнала берется у запускаемого Revit
+                var result = new ModPlus().OnStartup(new UIControlledApplication(new UIApplication(new Application("2025", LanguageType.English_USA))));
 
                 Assert.Equal(Result.Succeeded, result);
+                var log = File.ReadAllLines(Path.Combine(ModPlusAPI.Constants.UserDataDirectory, "Logs", "RevitStartup.log"));
+                Assert.Contains($"R2025:{Process.GetCurrentProcess().Id}: ===== Начало загрузки", log.Last(l => l.Contains("===== Начало загрузки")));
                 Assert.Null(Registry.CurrentUser.OpenSubKey("ModPlus"));
                 using var moved = Registry.CurrentUser.OpenSubKey(@"Software\ModPlus\Plugins\mpTest");
                 Assert.Equal(new[] { "OnOff", "Remind" }, moved.GetValueNames());

@@ -124,12 +124,12 @@ namespace RenbeRia
         /// <inheritdoc/>
         public Result OnStartup(UIControlledApplication application)
         {
+            RevitVersion = application?.ControlledApplication.VersionNumber;
             StartupLogger.Begin();
             try
             {
                 StartupLogger.Run("Перенос настроек в реестре", RegistryMoveHelper.Move);
                 UiControlledApplication = application;
-                RevitVersion = application.ControlledApplication.VersionNumber;
                 RevitLanguageType = application.ControlledApplication.Language;
                 RevitEvent = new AutoSaverEvent();
                 MenuXElement = LoadPluginsUtils.LoadMenu();
@@ -157,6 +157,8 @@ namespace RenbeRia
         {
             var uiApplication = (UIApplication)sender;
             UiApplication = uiApplication;
+            if (AutoSaveService != null)
+                AutoSaveService.UiApplication = uiApplication;
             StartupLogger.FirstIdling();
             RunStage("Раскраска заголовка", () => TitleColorizeService = new TitleColorizeService(uiApplication, UiControlledApplication));
             RunStage("Напоминание о сохранении", () =>

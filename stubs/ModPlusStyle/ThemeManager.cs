@@ -1,4 +1,4 @@
-// Замена ModPlusStyle.dll (оформление окон ModPlus): темы и смена темы открытых окон.
+// Замена ModPlusStyle.dll (оформление окон ModPlus): темы, смена темы открытых окон и последняя тема для новых.
 namespace ModPlusStyle
 {
     using System;
@@ -36,6 +36,9 @@ namespace ModPlusStyle
             new Theme("AutodeskDark", true, "#3B4453", "#FFFFFF"),
         };
 
+        /// <summary>Тема, на которую сменили последней (null, пока ее не меняли)</summary>
+        public static Theme CurrentTheme { get; private set; }
+
         /// <summary>Тема сменилась: открытые окна ModPlus принимают ее</summary>
         public static event EventHandler<Theme> ThemeChanged;
 
@@ -43,8 +46,10 @@ namespace ModPlusStyle
         public static void ChangeTheme(string themeName)
         {
             var theme = Themes.Find(t => t.Name == themeName);
-            if (theme != null)
-                ThemeChanged?.Invoke(null, theme);
+            if (theme == null)
+                return;
+            CurrentTheme = theme;
+            ThemeChanged?.Invoke(null, theme);
         }
     }
 }

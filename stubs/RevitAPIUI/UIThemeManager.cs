@@ -10,7 +10,5 @@ namespace Autodesk.Revit.UI
     public static class UIThemeManager
     {
         public static UITheme CurrentTheme { get; set; } = UITheme.Light;
-
-        public static UITheme CurrentCanvasTheme { get; set; } = UITheme.Light;
     }
 }

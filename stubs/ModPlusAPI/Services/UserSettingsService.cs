@@ -1,10 +1,10 @@
 // Замена ModPlusAPI (платформа ModPlus): настройки пользователя, сериализованные в XML, по файлу
-// на набор: <папка данных>/UserSettings/<имя>.xml, элемент на каждый ключ (по умолчанию - имя типа).
+// на набор: <папка данных>/<имя>.xml, значение каждого ключа сериализуется в элемент с именем ключа
+// (по умолчанию - имя типа).
 namespace ModPlusAPI.Services
 {
     using System;
     using System.IO;
-    using System.Linq;
     using System.Xml.Linq;
     using System.Xml.Serialization;
 
@@ -18,18 +18,18 @@ namespace ModPlusAPI.Services
             _name = name;
         }
 
-        private string FileName => Path.Combine(Constants.UserDataDirectory, "UserSettings", _name + ".xml");
+        private string FileName => Path.Combine(Constants.UserDataDirectory, _name + ".xml");
 
         /// <summary>Прочитать настройки; если их нет - новый экземпляр типа (для строки - null)</summary>
         public T Get<T>(string key = null)
         {
             lock (Lock)
             {
-                var element = File.Exists(FileName) ? XElement.Load(FileName).Element(key ?? typeof(T).Name)?.Elements().FirstOrDefault() : null;
+                var element = File.Exists(FileName) ? XElement.Load(FileName).Element(key ?? typeof(T).Name) : null;
                 if (element != null)
                 {
                     using var reader = element.CreateReader();
-                    return (T)new XmlSerializer(typeof(T)).Deserialize(reader);
+                    return (T)CreateSerializer<T>(key).Deserialize(reader);
                 }
 
                 return typeof(T) == typeof(string) ? default : (T)Activator.CreateInstance(typeof(T));
@@ -44,12 +44,15 @@ namespace ModPlusAPI.Services
                 var root = File.Exists(FileName) ? XElement.Load(FileName) : new XElement("Settings");
                 var document = new XDocument();
                 using (var writer = document.CreateWriter())
-                    new XmlSerializer(typeof(T)).Serialize(writer, value);
-                root.SetElementValue(key ?? typeof(T).Name, null);
-                root.Add(new XElement(key ?? typeof(T).Name, document.Root));
+                    CreateSerializer<T>(key).Serialize(writer, value);
+                root.Element(document.Root.Name)?.Remove();
+                root.Add(document.Root);
                 Directory.CreateDirectory(Path.GetDirectoryName(FileName));
                 root.Save(FileName);
             }
         }
+
+        private static XmlSerializer CreateSerializer<T>(string key) =>
+            new XmlSerializer(typeof(T), new XmlRootAttribute(key ?? typeof(T).Name));
     }
 }

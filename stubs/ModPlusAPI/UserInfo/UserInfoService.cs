@@ -9,11 +9,11 @@ namespace ModPlusAPI.UserInfo
     {
         /// <summary>Сведения о пользователе: без сервера ModPlus пользователь не вошел</summary>
         public static void ShowUserInfo(SupportedProduct product) =>
-            MessageBox.Show(Language.GetItem("ModPlusAPI", "ui1"), MessageBoxIcon.Information);
+            MessageBox.Show("Пользователь не вошел: сведения о пользователе дает сервер ModPlus.", MessageBoxIcon.Information);
 
         /// <summary>Обратная связь: без сервера ModPlus отзыв не отправляется</summary>
         public static void ShowFeedback(SupportedProduct product) =>
-            MessageBox.Show(Language.GetItem("ModPlusAPI", "ui2"), MessageBoxIcon.Information);
+            MessageBox.Show("Отзыв не отправлен: обратную связь принимает сервер ModPlus.", MessageBoxIcon.Information);
     }
 }
 

@@ -1,4 +1,4 @@
-// Замена ModPlusStyle.dll (оформление окон ModPlus): окно, которое принимает тему ModPlus.
+// Замена ModPlusStyle.dll (оформление окон ModPlus): окно, которое принимает тему ModPlus: последнюю при создании и каждую новую.
 namespace ModPlusStyle.Controls
 {
     using System.Windows;
@@ -8,6 +8,8 @@ namespace ModPlusStyle.Controls
     {
         public ModPlusWindow()
         {
+            if (ThemeManager.CurrentTheme != null)
+                OnThemeChanged(null, ThemeManager.CurrentTheme);
             ThemeManager.ThemeChanged += OnThemeChanged;
             Closed += (_, _) => ThemeManager.ThemeChanged -= OnThemeChanged;
         }

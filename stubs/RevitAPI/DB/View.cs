@@ -59,8 +59,6 @@ namespace Autodesk.Revit.DB
 
         public string Title => Name;
 
-        public bool IsTemplate { get; set; }
-
         public ElementId ViewTemplateId { get; set; } = ElementId.InvalidElementId;
 
         public ElementId PrimaryViewId { get; set; } = ElementId.InvalidElementId;
@@ -124,11 +122,6 @@ namespace Autodesk.Revit.DB
         public string SheetNumber { get; set; }
     }
 
-    public class ViewSchedule : TableView
-    {
-        public ViewSchedule() => ViewType = ViewType.Schedule;
-    }
-
     public class Viewport : Element
     {
         public ElementId ViewId { get; set; }
@@ -139,7 +132,5 @@ namespace Autodesk.Revit.DB
     public class ScheduleSheetInstance : Element
     {
         public ElementId ScheduleId { get; set; }
-
-        public ElementId OwnerViewId { get; set; }
     }
 }
