@@ -11,6 +11,8 @@ namespace RenbeRia.View.Internal
         {
             InitializeComponent();
             Title = ModPlusAPI.Language.GetCommonItem("type");
+            BtAccept.Content = ModPlusAPI.Language.GetCommonItem("accept");
+            BtCancel.Content = ModPlusAPI.Language.GetCommonItem("cancel");
             CbSchemes.ItemsSource = schemes;
             CbSchemes.SelectedIndex = 0;
         }

@@ -17,6 +17,8 @@ namespace RenbeRia.View.Internal
         {
             this.InitializeComponent();
             this.Title = ModPlusAPI.Language.GetItem("RevitDlls", "tcm4");
+            this.BtAccept.Content = ModPlusAPI.Language.GetCommonItem("accept");
+            this.BtCancel.Content = ModPlusAPI.Language.GetCommonItem("cancel");
             this.LbSheets.ItemsSource = sheets;
         }
 
