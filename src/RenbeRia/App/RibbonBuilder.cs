@@ -676,11 +676,11 @@ namespace RenbeRia.App
                     string saved = UserConfigFile.GetValue(TabHeaderModeConfigSection, "ChangeableMenuName");
                     IList<ComboBoxMember> members = _changeableMenuComboBox.GetItems();
                     ComboBoxMember target = members.FirstOrDefault(i => i.Name == saved);
-                    if (target == null)
-                        return;
-
-                    _changeableMenuComboBox.Current = target;
-                    ChangePanelsVisibility(saved);
+                    if (target != null)
+                    {
+                        _changeableMenuComboBox.Current = target;
+                        ChangePanelsVisibility(saved);
+                    }
 
                     _firstTimeTabActivated = true;
                 }
@@ -960,7 +960,7 @@ namespace RenbeRia.App
                                 foreach (XElement subPluginElement in subPlugins)
                                 {
                                     LoadedPlugin subPlugin = GetLoadedPlugin(subPluginElement);
-                                    if (subPlugin == null)
+                                    if (subPlugin == null || !builtPluginNames.Add(subPlugin.Name))
                                         continue;
 
                                     AddPluginToSplitButton(splitButton, subPlugin);
@@ -1740,13 +1740,17 @@ namespace RenbeRia.App
                     {
                         return true;
                     }
+
+                    // Загруженные подфункции выводятся и без родительского плагина
+                    if (item.Elements("SubFunction").Any(x => GetLoadedPlugin(x) != null))
+                        return true;
                 }
                 else if (item.Name == "StackedPanel")
                 {
                     foreach (XElement func in item.Elements("Function"))
                     {
                         LoadedPlugin loadedPlugin = LoadPluginsUtils.LoadedPlugins.FirstOrDefault(x => x.Name.Equals(func.Attribute("Name")?.Value));
-                        if (loadedPlugin != null)
+                        if (loadedPlugin != null || func.Elements("SubFunction").Any(x => GetLoadedPlugin(x) != null))
                         {
                             return true;
                         }

@@ -10,6 +10,7 @@ namespace RenbeRia.Helpers
     {
         internal static void Move()
         {
+            var copying = false;
             try
             {
                 var modPlusKey = Registry.CurrentUser.OpenSubKey(@"ModPlus", false);
@@ -17,12 +18,14 @@ namespace RenbeRia.Helpers
                     return;
                 if (AlreadyMoved())
                 {
+                    modPlusKey.Dispose();
                     Registry.CurrentUser.DeleteSubKeyTree("ModPlus", false);
                     return;
                 }
 
                 using (modPlusKey)
                 {
+                    copying = true;
                     var newModPlusKey = Registry.CurrentUser.CreateSubKey(@"Software\ModPlus");
                     using (newModPlusKey)
                     {
@@ -31,21 +34,24 @@ namespace RenbeRia.Helpers
                         if (subKey != null)
                             using (subKey)
                             {
-                                CopyTo(subKey, newModPlusKey.CreateSubKey("Adaptation"));
+                                using var newSubKey = newModPlusKey.CreateSubKey("Adaptation");
+                                CopyTo(subKey, newSubKey);
                             }
 
                         subKey = modPlusKey.OpenSubKey("AutoUpdater", false);
                         if (subKey != null)
                             using (subKey)
                             {
-                                CopyTo(subKey, newModPlusKey.CreateSubKey("AutoUpdater"));
+                                using var newSubKey = newModPlusKey.CreateSubKey("AutoUpdater");
+                                CopyTo(subKey, newSubKey);
                             }
 
                         subKey = modPlusKey.OpenSubKey("News", false);
                         if (subKey != null)
                             using (subKey)
                             {
-                                CopyTo(subKey, newModPlusKey.CreateSubKey("News"));
+                                using var newSubKey = newModPlusKey.CreateSubKey("News");
+                                CopyTo(subKey, newSubKey);
                             }
 
                         subKey = modPlusKey.OpenSubKey("Functions", false);
@@ -54,19 +60,19 @@ namespace RenbeRia.Helpers
                         {
                             using (newPluginsKey)
                             {
-                                foreach (var functionName in subKey.GetSubKeyNames())
+                                foreach (var functionName in subKey?.GetSubKeyNames() ?? new string[0])
                                 {
-                                    var pluginKey = subKey.OpenSubKey(functionName, false);
+                                    using var pluginKey = subKey.OpenSubKey(functionName, false);
                                     if (pluginKey == null)
                                         continue;
-                                    var newPluginKey = newPluginsKey.CreateSubKey(functionName);
+                                    using var newPluginKey = newPluginsKey.CreateSubKey(functionName);
                                     CopyPluginValues(pluginKey, newPluginKey);
                                     foreach (var pluginSubName in pluginKey.GetSubKeyNames())
                                     {
-                                        var pluginSubKey = pluginKey.OpenSubKey(pluginSubName, false);
+                                        using var pluginSubKey = pluginKey.OpenSubKey(pluginSubName, false);
                                         if (pluginSubKey == null)
                                             continue;
-                                        var newPluginSubKey = newPluginKey.CreateSubKey(pluginSubName);
+                                        using var newPluginSubKey = newPluginKey.CreateSubKey(pluginSubName);
                                         CopyPluginValues(pluginSubKey, newPluginSubKey);
                                     }
                                 }
@@ -75,17 +81,21 @@ namespace RenbeRia.Helpers
                     }
                 }
 
+                copying = false;
                 Registry.CurrentUser.DeleteSubKeyTree("ModPlus", false);
             }
             catch (Exception)
             {
-                // ignore
+                // незавершенный перенос удаляется, чтобы при следующем запуске он не считался выполненным
+                if (copying)
+                    Registry.CurrentUser.DeleteSubKeyTree(@"Software\ModPlus", false);
             }
         }
 
         private static bool AlreadyMoved()
         {
-            return Registry.CurrentUser.OpenSubKey(@"Software\ModPlus") != null;
+            using var key = Registry.CurrentUser.OpenSubKey(@"Software\ModPlus");
+            return key != null;
         }
 
         private static void CopyTo(RegistryKey sourceKey, RegistryKey destinationKey)
@@ -94,7 +104,7 @@ namespace RenbeRia.Helpers
             foreach (var subKeyName in sourceKey.GetSubKeyNames())
             {
                 using var subKey = sourceKey.OpenSubKey(subKeyName, false);
-                var newSubKey = destinationKey.CreateSubKey(subKeyName);
+                using var newSubKey = destinationKey.CreateSubKey(subKeyName);
                 CopyTo(subKey, newSubKey);
             }
         }

@@ -89,6 +89,10 @@ namespace RenbeRia.App.Internal
 
         private void ItemsListBoxOnPreviewMouseDown(object sender, MouseButtonEventArgs e)
         {
+            // Middle click does not change the selection: select the clicked item first
+            if ((e.ChangedButton == MouseButton.Middle) && (ItemsControl.ContainerFromElement(ItemsListBox, e.OriginalSource as DependencyObject) is ListBoxItem clicked))
+                clicked.IsSelected = true;
+
             var item = GetSelectedItem(sender);
             if (item == null)
                 return;
@@ -189,8 +193,8 @@ namespace RenbeRia.App.Internal
             }
 
             var renderTarget = new RenderTargetBitmap(
-                128,
-                128,
+                (int)iconSize,
+                (int)iconSize,
                 96,
                 96,
                 PixelFormats.Pbgra32);
