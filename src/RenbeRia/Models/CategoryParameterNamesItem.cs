@@ -53,10 +53,10 @@ namespace RenbeRia.Models
         {
             Category = category;
             var stringComparer = new OrdinalStringComparer();
-            InstanceParameters = instanceParameters
+            InstanceParameters = instanceParameters?
                 .OrderBy(s => s.Name, stringComparer)
                 .ToList();
-            TypeParameters = typeParameters
+            TypeParameters = typeParameters?
                 .OrderBy(s => s.Name, stringComparer)
                 .ToList();
         }
@@ -84,7 +84,7 @@ namespace RenbeRia.Models
         /// <inheritdoc />
         public CategoryParameterNamesItem Clone()
         {
-            var category = Category.Clone();
+            var category = Category?.Clone();
             var instanceParameters = InstanceParameters?.Select(p => p.Clone()).ToList();
             var typeParameters = TypeParameters?.Select(p => p.Clone()).ToList();
 

@@ -134,7 +134,7 @@ namespace RenbeRia.Models
         /// <inheritdoc />
         public override int GetHashCode()
         {
-            return Name.GetHashCode() * Key.GetHashCode();
+            return (Name?.GetHashCode() ?? 0) * (Key?.GetHashCode() ?? 0);
         }
 
         /// <inheritdoc />

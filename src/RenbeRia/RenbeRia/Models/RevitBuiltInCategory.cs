@@ -202,6 +202,7 @@ namespace RenbeRia.Models
                 _isSelected = _isSelected,
                 _categoryTypeGroup = _categoryTypeGroup,
                 SourceBuiltInCategory = SourceBuiltInCategory,
+                _loadedBuiltInCategory = _loadedBuiltInCategory,
                 SubCategories = SubCategories.Select(c => c.Clone()).ToList()
             };
 

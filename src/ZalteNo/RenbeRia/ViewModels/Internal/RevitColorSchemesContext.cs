@@ -81,6 +81,7 @@ namespace RenbeRia.ViewModels.Internal
                         IsSystem = false,
                         Name = name,
                         Theme = CurrentColorScheme.Theme,
+                        CanvasTheme = CurrentColorScheme.CanvasTheme,
                         BackgroundColor = CurrentColorScheme.BackgroundColor,
                         SelectionColor = CurrentColorScheme.SelectionColor,
                         SelectionSemitransparent = CurrentColorScheme.SelectionSemitransparent,
