@@ -286,6 +286,10 @@ namespace RenbeRia.Services.Internal
 
         private void ApplicationOnDocumentClosed(object sender, DocumentClosedEventArgs e)
         {
+            // Закрытие отменено или не удалось - документ остается открытым
+            if (e.Status != RevitAPIPostEventStatus.Succeeded)
+                return;
+
             // Закрылся не тот файл - ничего не делаем
             if (_closingDocumentId != e.DocumentId)
             {

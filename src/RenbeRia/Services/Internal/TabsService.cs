@@ -573,7 +573,9 @@ namespace RenbeRia.Services.Internal
                             if (UiApplication.ActiveUIDocument == null)
                                 continue;
 
-                            View activeGraphicalView = UiApplication.ActiveUIDocument.ActiveGraphicalView;
+                            // Вид и открытые виды берутся у документа вкладки, а не у активного документа
+                            var uiDocument = new UIDocument(document);
+                            View activeGraphicalView = uiDocument.ActiveGraphicalView;
 
                             var contextMenu = new ContextMenu();
 
@@ -646,7 +648,7 @@ namespace RenbeRia.Services.Internal
 
                                         foreach (ElementId sheetId in sheetIds)
                                         {
-                                            UiApplication.ActiveUIDocument.ActiveView = (ViewSheet)document.GetElement(sheetId);
+                                            uiDocument.ActiveView = (ViewSheet)document.GetElement(sheetId);
                                         }
                                     });
                                 }
@@ -668,12 +670,12 @@ namespace RenbeRia.Services.Internal
                             try
                             {
                                 var showInExplorerMenuItem = new MenuItem { Header = Language.GetItem(RevitDlls, "tcm6") };
-                                tabItem.ContextMenuOpening += (_, _) => showInExplorerMenuItem.IsEnabled = File.Exists(document.PathName);
+                                contextMenu.Opened += (_, _) => showInExplorerMenuItem.IsEnabled = File.Exists(document.PathName);
                                 showInExplorerMenuItem.Click += (_, _) => SafeExecute.Execute(() => FileSystemHelper.OpenExplorerAndSelectFile(document.PathName));
                                 contextMenu.Items.Add(showInExplorerMenuItem);
 
                                 MenuItem copyPathMenuItem = new MenuItem { Header = Language.GetItem(RevitDlls, "tcm7") };
-                                tabItem.ContextMenuOpening += (_, _) => copyPathMenuItem.IsEnabled = File.Exists(document.PathName);
+                                contextMenu.Opened += (_, _) => copyPathMenuItem.IsEnabled = File.Exists(document.PathName);
                                 copyPathMenuItem.Click += (_, _) => SafeExecute.Execute(() => Clipboard.SetText(document.PathName));
                                 contextMenu.Items.Add(copyPathMenuItem);
                             }
@@ -715,7 +717,7 @@ namespace RenbeRia.Services.Internal
                                 closeOtherViewsMenuItem.Click += (_, _) => SafeExecute.Execute(() =>
                                 {
                                     ElementId currentViewId = activeGraphicalView.Id;
-                                    foreach (UIView item in UiApplication.ActiveUIDocument.GetOpenUIViews())
+                                    foreach (UIView item in uiDocument.GetOpenUIViews())
                                     {
                                         if (item.ViewId == currentViewId)
                                             continue;
@@ -746,14 +748,14 @@ namespace RenbeRia.Services.Internal
                             try
                             {
                                 var closeInactiveViewsMenuItem = new MenuItem { Header = Language.GetItem(RevitDlls, "tcm11") };
-                                tabItem.ContextMenuOpening += (_, _) =>
+                                contextMenu.Opened += (_, _) =>
                                 {
-                                    closeInactiveViewsMenuItem.IsEnabled = UiApplication.ActiveUIDocument.GetOpenUIViews().Count > 1;
+                                    closeInactiveViewsMenuItem.IsEnabled = uiDocument.GetOpenUIViews().Count > 1;
                                 };
                                 closeInactiveViewsMenuItem.Click += (_, _) => SafeExecute.Execute(() =>
                                 {
                                     ElementId currentViewId = activeGraphicalView.Id;
-                                    foreach (UIView item in UiApplication.ActiveUIDocument.GetOpenUIViews())
+                                    foreach (UIView item in uiDocument.GetOpenUIViews())
                                     {
                                         if (item.ViewId == currentViewId)
                                             continue;
@@ -783,7 +785,7 @@ namespace RenbeRia.Services.Internal
                                 };
 
                                 Button closeButton = null;
-                                tabItem.ContextMenuOpening += (_, _) =>
+                                contextMenu.Opened += (_, _) =>
                                 {
                                     if (closeButton == null)
                                         closeButton = tabItem.GetVisualDescendents<Button>().FirstOrDefault(c => c.Name == "mDocumentCloseButton");
@@ -827,7 +829,7 @@ namespace RenbeRia.Services.Internal
                                 // Сохранить и закрыть все, кроме текущего
                                 MenuItem otherCloseWithoutSavingCurrentMenuItem = new MenuItem { Header = Language.GetItem(RevitDlls, "tcm13") };
 
-                                tabItem.ContextMenuOpening += (_, _) =>
+                                contextMenu.Opened += (_, _) =>
                                 {
                                     otherCloseWithoutSavingCurrentMenuItem.IsEnabled = UiApplication.Application.Documents.Size > 1;
                                 };
@@ -856,7 +858,7 @@ namespace RenbeRia.Services.Internal
                                 closeWithoutSavingAllMenuItem.Click += (_, _) => SafeExecute.Execute(() =>
                                 {
                                     Document activeDocument = UiApplication.ActiveUIDocument.Document;
-                                    foreach (Document doc in UiApplication.Application.Documents.OfType<Document>())
+                                    foreach (Document doc in UiApplication.Application.Documents.OfType<Document>().ToList())
                                     {
                                         if (doc.Equals(activeDocument) || doc.IsLinked)
                                             continue;
@@ -877,7 +879,7 @@ namespace RenbeRia.Services.Internal
                                 // Закрыть без сохранения все, кроме текущего
                                 MenuItem otherCloseWithoutSavingAllMenuItem = new MenuItem { Header = Language.GetItem(RevitDlls, "tcm15") };
 
-                                tabItem.ContextMenuOpening += (_, _) =>
+                                contextMenu.Opened += (_, _) =>
                                 {
                                     otherCloseWithoutSavingAllMenuItem.IsEnabled = UiApplication.Application.Documents.Size > 1;
                                 };
@@ -885,7 +887,7 @@ namespace RenbeRia.Services.Internal
                                 otherCloseWithoutSavingAllMenuItem.Click += (_, _) => SafeExecute.Execute(() =>
                                 {
                                     Document activeDocument = UiApplication.ActiveUIDocument.Document;
-                                    foreach (Document doc in UiApplication.Application.Documents.OfType<Document>())
+                                    foreach (Document doc in UiApplication.Application.Documents.OfType<Document>().ToList())
                                     {
                                         if (doc.Equals(activeDocument) || doc.IsLinked)
                                             continue;

@@ -1172,6 +1172,9 @@ namespace RenbeRia.Services.Internal
         {
             try
             {
+                // закрытие отменено или не удалось: документ остается открытым
+                if (e.Status != RevitAPIPostEventStatus.Succeeded)
+                    return;
                 if (_documents.TryRemove(_closingDocumentHash, out var docInfo))
                 {
                     _failedSaveCount.TryRemove(_closingDocumentHash, out var _);
@@ -1314,8 +1317,9 @@ namespace RenbeRia.Services.Internal
 
                 var files = new List<string>();
 
-                // Регулярное выражение проверяет наличие четырёх цифр после точки перед расширением.
-                var pattern = @"\.[0-9]{4}" + extension;
+                // Регулярное выражение проверяет, что имя файла - это имя документа, точка, четыре цифры и расширение
+                // (резервные копии другого файла, имя которого начинается с имени документа, не подходят).
+                var pattern = "^" + System.Text.RegularExpressions.Regex.Escape(nameWithoutExtension) + @"\.[0-9]{4}" + System.Text.RegularExpressions.Regex.Escape(extension) + "$";
 
                 foreach (var f in Directory.GetFiles(currentDirectory, "*" + extension, System.IO.SearchOption.TopDirectoryOnly))
                 {

@@ -79,6 +79,8 @@ namespace Autodesk.Revit.DB.Events
         public DocumentClosedEventArgs(int documentId) => DocumentId = documentId;
 
         public int DocumentId { get; }
+
+        public RevitAPIPostEventStatus Status => RevitAPIPostEventStatus.Succeeded;
     }
 
     public class SynchronizeWithCentralOptions

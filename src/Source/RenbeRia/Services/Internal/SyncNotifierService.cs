@@ -256,6 +256,10 @@ namespace RenbeRia.Services.Internal
 
         private void ApplicationOnDocumentClosed(object sender, DocumentClosedEventArgs e)
         {
+            // Закрытие отменено или не удалось - документ остается открытым
+            if (e.Status != RevitAPIPostEventStatus.Succeeded)
+                return;
+
             if (_closingDocumentId != e.DocumentId)
             {
                 _logger.Info(

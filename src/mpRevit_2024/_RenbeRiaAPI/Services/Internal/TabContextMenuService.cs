@@ -98,7 +98,9 @@ namespace RenbeRia.Services.Internal
                             if (UiApplication.ActiveUIDocument == null)
                                 continue;
 
-                            Autodesk.Revit.DB.View activeGraphicalView = UiApplication.ActiveUIDocument.ActiveGraphicalView;
+                            // Вид и открытые виды берутся у документа вкладки, а не у активного документа
+                            UIDocument uiDocument = new UIDocument(document);
+                            Autodesk.Revit.DB.View activeGraphicalView = uiDocument.ActiveGraphicalView;
 
                             ContextMenu contextMenu = new ContextMenu();
 
@@ -196,7 +198,7 @@ namespace RenbeRia.Services.Internal
 
                                         foreach (ElementId id in ids)
                                         {
-                                            UiApplication.ActiveUIDocument.ActiveView = (ViewSheet)document.GetElement(id);
+                                            uiDocument.ActiveView = (ViewSheet)document.GetElement(id);
                                         }
                                     });
                                     sheetMenuItem.Click += handler;
@@ -219,13 +221,13 @@ namespace RenbeRia.Services.Internal
                             try
                             {
                                 MenuItem miOpenFolder = new MenuItem { Header = ModPlusAPI.Language.GetItem(Revitdlls, "tcm6") };
-                                tabItem.ContextMenuOpening += delegate { miOpenFolder.IsEnabled = System.IO.File.Exists(document.PathName); };
+                                contextMenu.Opened += delegate { miOpenFolder.IsEnabled = System.IO.File.Exists(document.PathName); };
                                 RoutedEventHandler handler = (a, b) => ModPlusAPI.SafeExecute.Execute(() => ModPlusAPI.IO.FileSystemHelper.OpenExplorerAndSelectFile(document.PathName));
                                 miOpenFolder.Click += handler;
                                 contextMenu.Items.Add(miOpenFolder);
 
                                 MenuItem miCopyPath = new MenuItem { Header = ModPlusAPI.Language.GetItem(Revitdlls, "tcm7") };
-                                tabItem.ContextMenuOpening += delegate { miCopyPath.IsEnabled = System.IO.File.Exists(document.PathName); };
+                                contextMenu.Opened += delegate { miCopyPath.IsEnabled = System.IO.File.Exists(document.PathName); };
                                 RoutedEventHandler handlerCopyPath = (a, b) => ModPlusAPI.SafeExecute.Execute(() => Clipboard.SetText(document.PathName));
                                 miCopyPath.Click += handlerCopyPath;
                                 contextMenu.Items.Add(miCopyPath);
@@ -265,7 +267,7 @@ namespace RenbeRia.Services.Internal
                                 RoutedEventHandler handler = (a, b) => ModPlusAPI.SafeExecute.Execute(() =>
                                 {
                                     ElementId id = activeGraphicalView.Id;
-                                    IList<UIView> uiViews = UiApplication.ActiveUIDocument.GetOpenUIViews();
+                                    IList<UIView> uiViews = uiDocument.GetOpenUIViews();
                                     foreach (UIView uiView in uiViews)
                                     {
                                         if (uiView.ViewId == id)
@@ -293,11 +295,11 @@ namespace RenbeRia.Services.Internal
                             try
                             {
                                 MenuItem closeOtherDocsItem = new MenuItem { Header = ModPlusAPI.Language.GetItem(Revitdlls, "tcm11") };
-                                tabItem.ContextMenuOpening += delegate { closeOtherDocsItem.IsEnabled = UiApplication.ActiveUIDocument.GetOpenUIViews().Count > 1; };
+                                contextMenu.Opened += delegate { closeOtherDocsItem.IsEnabled = uiDocument.GetOpenUIViews().Count > 1; };
                                 RoutedEventHandler handler = (a, b) => ModPlusAPI.SafeExecute.Execute(() =>
                                 {
                                     ElementId id = activeGraphicalView.Id;
-                                    IList<UIView> uiViews = UiApplication.ActiveUIDocument.GetOpenUIViews();
+                                    IList<UIView> uiViews = uiDocument.GetOpenUIViews();
                                     foreach (UIView uiView in uiViews)
                                     {
                                         if (uiView.ViewId == id)
@@ -319,7 +321,7 @@ namespace RenbeRia.Services.Internal
                             {
                                 MenuItem closeItem = new MenuItem { Header = ModPlusAPI.Language.GetItem(Revitdlls, "tcm10") };
                                 Button closeButton = null;
-                                tabItem.ContextMenuOpening += delegate
+                                contextMenu.Opened += delegate
                                 {
                                     if (closeButton == null)
                                         closeButton = tabItem.GetVisualDescendents<Button>().FirstOrDefault(c => c.Name == "mDocumentCloseButton");
@@ -367,7 +369,7 @@ namespace RenbeRia.Services.Internal
                             try
                             {
                                 MenuItem closeAndLeaveOpenItem = new MenuItem { Header = ModPlusAPI.Language.GetItem(Revitdlls, "tcm13") };
-                                tabItem.ContextMenuOpening += delegate { closeAndLeaveOpenItem.IsEnabled = document.Application.Documents.Size > 1; };
+                                contextMenu.Opened += delegate { closeAndLeaveOpenItem.IsEnabled = document.Application.Documents.Size > 1; };
                                 RoutedEventHandler handler = (a, b) => ModPlusAPI.SafeExecute.Execute(() =>
                                 {
                                     Document currentDocument = UiApplication.ActiveUIDocument.Document;
@@ -399,7 +401,8 @@ namespace RenbeRia.Services.Internal
                                     Document currentDocument = UiApplication.ActiveUIDocument.Document;
 
                                     IEnumerable<Document> documents = UiApplication.Application.Documents
-                                        .OfType<Document>();
+                                        .OfType<Document>()
+                                        .ToList();
 
                                     foreach (Document doc in documents)
                                     {
@@ -421,13 +424,14 @@ namespace RenbeRia.Services.Internal
                             try
                             {
                                 MenuItem closeAllAndLeaveOpenItem = new MenuItem { Header = ModPlusAPI.Language.GetItem(Revitdlls, "tcm15") };
-                                tabItem.ContextMenuOpening += delegate { closeAllAndLeaveOpenItem.IsEnabled = UiApplication.Application.Documents.Size > 1; };
+                                contextMenu.Opened += delegate { closeAllAndLeaveOpenItem.IsEnabled = UiApplication.Application.Documents.Size > 1; };
                                 RoutedEventHandler handler = (a, b) => ModPlusAPI.SafeExecute.Execute(() =>
                                 {
                                     Document currentDocument = UiApplication.ActiveUIDocument.Document;
 
                                     IEnumerable<Document> documents = UiApplication.Application.Documents
-                                        .OfType<Document>();
+                                        .OfType<Document>()
+                                        .ToList();
 
                                     foreach (Document doc in documents)
                                     {
