@@ -785,10 +785,10 @@ namespace RenbeRia.App
 
                         foreach (RibbonItem sourceItem in panel.Source.Items)
                         {
-                            if (!(sourceItem is RibbonRowPanel))
+                            if (sourceItem is not RibbonRowPanel rowPanel)
                                 continue;
 
-                            foreach (RibbonItem item in ((RibbonRowPanel)sourceItem).Items)
+                            foreach (RibbonItem item in rowPanel.Items)
                             {
                                 if (item.Size == RibbonItemSize.Standard)
                                     item.ShowText = false;
@@ -841,7 +841,7 @@ namespace RenbeRia.App
             return lName.Substring(0, place) + "\n" + lName.Substring(place + 1);
         }
 
-        #region Ribbon helpers (not obsolote anymore)
+        #region Ribbon helpers
 
         /// <summary>
         /// Gets the RibbonPanel given the desired tab and panel names
@@ -1011,43 +1011,43 @@ namespace RenbeRia.App
                             var itemDatas = new List<RibbonItemData>();
                             var fillInfo = new List<SplitButtonFillInfo>();
                             // Перебор кнопок(плагинов) в стеке
-                            foreach (XElement element1 in element.Elements("Function"))
+                            foreach (XElement functionElement in element.Elements("Function"))
                             {
-                                LoadedPlugin loadedPlugin1 = GetLoadedPlugin(element1);
-                                List<XElement> subPlugins = element1.Elements("SubFunction").ToList();
+                                LoadedPlugin loadedPlugin = GetLoadedPlugin(functionElement);
+                                List<XElement> subPlugins = functionElement.Elements("SubFunction").ToList();
                                 List<(XElement Element, LoadedPlugin Plugin)> loadedSubPlugins =
                                     subPlugins.Select(x => (Element: x, Plugin: GetLoadedPlugin(x)))
                                         .Where(x => x.Plugin != null)
                                         .ToList();
 
-                                if (loadedPlugin1 == null && loadedSubPlugins.Count == 0)
+                                if (loadedPlugin == null && loadedSubPlugins.Count == 0)
                                     continue;
 
-                                if (loadedPlugin1 != null && !builtPluginNames.Add(loadedPlugin1.Name))
+                                if (loadedPlugin != null && !builtPluginNames.Add(loadedPlugin.Name))
                                     continue;
 
-                                LoadedPlugin effectiveParent1 = loadedPlugin1 ?? loadedSubPlugins.First().Plugin;
-                                var childrenToAdd1 = loadedPlugin1 != null
+                                LoadedPlugin effectiveParent = loadedPlugin ?? loadedSubPlugins.First().Plugin;
+                                var childrenToAdd = loadedPlugin != null
                                     ? subPlugins
                                     : loadedSubPlugins.Skip(1).Select(x => x.Element).ToList();
-                                if (loadedPlugin1 == null)
-                                    builtPluginNames.Add(effectiveParent1.Name);
+                                if (loadedPlugin == null)
+                                    builtPluginNames.Add(effectiveParent.Name);
 
-                                bool hasSplit = effectiveParent1.SubPluginsNames.Any()
-                                                || childrenToAdd1.Any(x => GetLoadedPlugin(x) != null);
+                                bool hasSplit = effectiveParent.SubPluginsNames.Any()
+                                                || childrenToAdd.Any(x => GetLoadedPlugin(x) != null);
 
                                 if (hasSplit)
                                 {
-                                    var splitButtonData = new SplitButtonData(effectiveParent1.Name, GetPluginLocalName(effectiveParent1.Name));
+                                    var splitButtonData = new SplitButtonData(effectiveParent.Name, GetPluginLocalName(effectiveParent.Name));
                                     itemDatas.Add(splitButtonData);
                                     fillInfo.Add(new SplitButtonFillInfo(
                                         itemDatas.Count - 1,
-                                        effectiveParent1,
-                                        childrenToAdd1));
+                                        effectiveParent,
+                                        childrenToAdd));
                                 }
                                 else
                                 {
-                                    itemDatas.Add(CreatePushButtonData(effectiveParent1));
+                                    itemDatas.Add(CreatePushButtonData(effectiveParent));
                                 }
                             }
 
@@ -1204,18 +1204,18 @@ namespace RenbeRia.App
                     .SelectMany(t => t.Panels.SelectMany(p => p.Commands)).ToList();
 
                 var panelNumber = 0;
-                foreach (FavoritePanel favoriteCommands1 in favoriteCommands)
+                foreach (FavoritePanel favoritePanel in favoriteCommands)
                 {
                     panelNumber += 1;
                     var panelSource = new RibbonPanelSource
                     {
-                        Title = favoriteCommands1.Name,
+                        Title = favoritePanel.Name,
                         Id = $"{ModPlusFavoriteId}{panelNumber}"
                     };
 
                     RibbonRowPanel rowPanel = null;
 
-                    foreach (FavoriteCommand favoriteCommand in favoriteCommands1.Commands)
+                    foreach (FavoriteCommand favoriteCommand in favoritePanel.Commands)
                     {
                         RibbonCommandItem command = allRibbonCommands
                             .FirstOrDefault(c => c.SameId(favoriteCommand))?.RibbonCommandItem;
@@ -1980,13 +1980,13 @@ namespace RenbeRia.App
                             }
                         }
 
-                        if (ribbonItem is RibbonFoldPanel ribbonFoldPanel1)
+                        if (ribbonItem is RibbonFoldPanel ribbonFoldPanel)
                         {
-                            foreach (RibbonItem ribbonRowPanelItem in ribbonFoldPanel1.Items)
+                            foreach (RibbonItem foldPanelItem in ribbonFoldPanel.Items)
                             {
-                                if (ribbonRowPanelItem is RibbonButton ribbonButton2)
+                                if (foldPanelItem is RibbonButton foldPanelButton)
                                 {
-                                    SwitchIcon(ribbonButton2, setLight);
+                                    SwitchIcon(foldPanelButton, setLight);
                                 }
                             }
                         }
@@ -2247,13 +2247,10 @@ namespace RenbeRia.App
 
         private static void OnAnyTextBoxTextChanged(object sender, TextChangedEventArgs e)
         {
-            TextBox textBox = default;
             try
             {
-                if (_pluginSearchTextBox == null || sender is not TextBox textBox1 || textBox1.DataContext != _pluginSearchTextBox)
+                if (_pluginSearchTextBox == null || sender is not TextBox textBox || textBox.DataContext != _pluginSearchTextBox)
                     return;
-
-                textBox = textBox1;
 
                 if (!ReferenceEquals(_pluginSearchWpfTextBox, textBox))
                     AttachPluginSearchWpfTextBox(textBox);
