@@ -59,9 +59,9 @@ namespace RenbeRia.Models
             {
                 Values.Clear();
                 
-                foreach (var value1 in SplitIgnoringEscapedCommas(value))
+                foreach (var splitValue in SplitIgnoringEscapedCommas(value))
                 {
-                    Values.Add(value1);
+                    Values.Add(splitValue);
                 }
 
                 OnPropertyChanged();
@@ -70,9 +70,7 @@ namespace RenbeRia.Models
 
         private static List<string> SplitIgnoringEscapedCommas(string input)
         {
-            var cs = Regex.Split(input, @"(?<!\\)\,");
-
-            return cs.ToList();
+            return Regex.Split(input, @"(?<!\\)\,").ToList();
         }
 
         /// <summary>Способ проверки значения</summary>

@@ -67,6 +67,6 @@ namespace RenbeRia.Models.Internal
         /// <summary>
         /// Пути к файлам связей документа
         /// </summary>
-        public List<string> LineFilePathNames { get; } = new List<string>();
+        public List<string> LinkFilePathNames { get; } = new List<string>();
     }
 }

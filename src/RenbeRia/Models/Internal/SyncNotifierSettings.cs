@@ -6,7 +6,7 @@ using ModPlusAPI.Mvvm;
 namespace RenbeRia.Models.Internal
 {
     /// <summary>
-    /// Настройки оповещений об отложенных работах в NPC
+    /// Настройки напоминания о синхронизации с файлом хранилища
     /// </summary>
     [EditorBrowsable(EditorBrowsableState.Never)]
     public class SyncNotifierSettings : ObservableObject

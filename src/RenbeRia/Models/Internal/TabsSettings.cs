@@ -225,9 +225,9 @@ namespace RenbeRia.Models.Internal
                         if (args.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Add)
                         {
                             // Add handler for every added scheme
-                            foreach (ColorizeScheme newTab in args.NewItems)
+                            foreach (ColorizeScheme newScheme in args.NewItems)
                             {
-                                newTab.ColorChanged += (_, _) =>
+                                newScheme.ColorChanged += (_, _) =>
                                     RaiseColorizePreviewPropertiesChanged();
                             }
                         }
@@ -1192,8 +1192,8 @@ namespace RenbeRia.Models.Internal
         {
             #region Explicit
 
-            var explicit1 = new Dictionary<string, List<ColorPair>>();
-            explicit1.Add("Rainbow Pastels", new List<ColorPair>(10)
+            var explicitSchemes = new Dictionary<string, List<ColorPair>>();
+            explicitSchemes.Add("Rainbow Pastels", new List<ColorPair>(10)
             {
                 new ColorPair("#FFB7B2", "#000000"),
                 new ColorPair("#E2F0CB", "#000000"),
@@ -1207,7 +1207,7 @@ namespace RenbeRia.Models.Internal
                 new ColorPair("#D4A5A5", "#000000")
             });
 
-            explicit1.Add("Blissful June", new List<ColorPair>(10)
+            explicitSchemes.Add("Blissful June", new List<ColorPair>(10)
             {
                 new ColorPair("#9BC6D3", "#000000"),
                 new ColorPair("#A6D6C3", "#000000"),
@@ -1221,7 +1221,7 @@ namespace RenbeRia.Models.Internal
                 new ColorPair("#E6B8B8", "#000000")
             });
 
-            explicit1.Add("Pink & Blue Pastels Set", new List<ColorPair>(10)
+            explicitSchemes.Add("Pink & Blue Pastels Set", new List<ColorPair>(10)
             {
                 new ColorPair("#FEE9F0", "#000000"),
                 new ColorPair("#FDD5E8", "#000000"),
@@ -1235,7 +1235,7 @@ namespace RenbeRia.Models.Internal
                 new ColorPair("#D9A3C3", "#000000")
             });
 
-            explicit1.Add("Bright Advice", new List<ColorPair>(10)
+            explicitSchemes.Add("Bright Advice", new List<ColorPair>(10)
             {
                 new ColorPair("#FFD83B", "#000000"),
                 new ColorPair("#D94F4A", "#000000"),
@@ -1249,7 +1249,7 @@ namespace RenbeRia.Models.Internal
                 new ColorPair("#CC00CC", "#F5F5F5")
             });
 
-            explicit1.Add("Dullest Pastels", new List<ColorPair>(10)
+            explicitSchemes.Add("Dullest Pastels", new List<ColorPair>(10)
             {
                 new ColorPair("#7DB08D", "#000000"),
                 new ColorPair("#6B5E8F", "#F5F5F5"),
@@ -1263,7 +1263,7 @@ namespace RenbeRia.Models.Internal
                 new ColorPair("#7A6363", "#F5F5F5")
             });
 
-            explicit1.Add("Happy Like Pastels", new List<ColorPair>(10)
+            explicitSchemes.Add("Happy Like Pastels", new List<ColorPair>(10)
             {
                 new ColorPair("#F9DEDF", "#000000"),
                 new ColorPair("#9ED2F6", "#000000"),
@@ -1277,7 +1277,7 @@ namespace RenbeRia.Models.Internal
                 new ColorPair("#E6D1F2", "#000000")
             });
 
-            explicit1.Add("Endless Color", new List<ColorPair>(10)
+            explicitSchemes.Add("Endless Color", new List<ColorPair>(10)
             {
                 new ColorPair("#0A39E7", "#F5F5F5"),
                 new ColorPair("#00C313", "#000000"),
@@ -1291,7 +1291,7 @@ namespace RenbeRia.Models.Internal
                 new ColorPair("#CC00CC", "#F5F5F5")
             });
 
-            explicit1.Add("Indian Festive Colors", new List<ColorPair>(10)
+            explicitSchemes.Add("Indian Festive Colors", new List<ColorPair>(10)
             {
                 new ColorPair("#DC26D2", "#F5F5F5"),
                 new ColorPair("#FFCA05", "#000000"),
@@ -1305,10 +1305,10 @@ namespace RenbeRia.Models.Internal
                 new ColorPair("#4B0082", "#F5F5F5")
             });
 
-            foreach (KeyValuePair<string, List<ColorPair>> colorRule in explicit1)
+            foreach (KeyValuePair<string, List<ColorPair>> schemeColors in explicitSchemes)
             {
-                var scheme = new ColorizeScheme(colorRule.Key, false);
-                foreach (var colorPair in colorRule.Value)
+                var scheme = new ColorizeScheme(schemeColors.Key, false);
+                foreach (var colorPair in schemeColors.Value)
                 {
                     scheme.AddColor(colorPair.BackgroundColor, colorPair.TextColor);
                 }
@@ -1318,8 +1318,8 @@ namespace RenbeRia.Models.Internal
             #endregion
 
             #region Dark colors
-            var dict = new Dictionary<string, List<string>>();
-            dict.Add("Dark Rainbow Gradient (Dark Theme)", new List<string>(10)
+            var darkSchemes = new Dictionary<string, List<string>>();
+            darkSchemes.Add("Dark Rainbow Gradient (Dark Theme)", new List<string>(10)
             {
                 "#020C3B",
                 "#7A4E00",
@@ -1332,7 +1332,7 @@ namespace RenbeRia.Models.Internal
                 "#664B00",
                 "#4A0072"
             });
-            dict.Add("Gentle Night (Dark Theme)", new List<string>(10)
+            darkSchemes.Add("Gentle Night (Dark Theme)", new List<string>(10)
             {
                 "#040F36",
                 "#7E254E",
@@ -1345,7 +1345,7 @@ namespace RenbeRia.Models.Internal
                 "#4A76D1",
                 "#5E1A7A"
             });
-            dict.Add("Chill In The Night (Dark Theme)", new List<string>(10)
+            darkSchemes.Add("Chill In The Night (Dark Theme)", new List<string>(10)
             {
                 "#203960",
                 "#E74C3C",
@@ -1358,7 +1358,7 @@ namespace RenbeRia.Models.Internal
                 "#1A1F4B",
                 "#16A085"
             });
-            dict.Add("Dark Samurai (Dark Theme)", new List<string>(10)
+            darkSchemes.Add("Dark Samurai (Dark Theme)", new List<string>(10)
             {
                 "#8E3C2E",
                 "#3A5F0B",
@@ -1372,10 +1372,10 @@ namespace RenbeRia.Models.Internal
                 "#5A4A42"
             });
 
-            foreach (KeyValuePair<string, List<string>> colorRule in dict)
+            foreach (KeyValuePair<string, List<string>> schemeColors in darkSchemes)
             {
-                var scheme = new ColorizeScheme(colorRule.Key, false);
-                scheme.AddColors(colorRule.Value, "#f5f5f5");
+                var scheme = new ColorizeScheme(schemeColors.Key, false);
+                scheme.AddColors(schemeColors.Value, "#f5f5f5");
                 yield return scheme;
             }
             #endregion
@@ -1547,9 +1547,7 @@ namespace RenbeRia.Models.Internal
         
         private void SwitchTabBackgroundBrushes()
         {
-            var isDarkTheme = false;
-
-            isDarkTheme = UIThemeManager.CurrentTheme == UITheme.Dark;
+            var isDarkTheme = UIThemeManager.CurrentTheme == UITheme.Dark;
 
             _defaultInactiveTabBackground = isDarkTheme ? (SolidColorBrush)new BrushConverter().ConvertFrom("#454f61") : (SolidColorBrush)new BrushConverter().ConvertFrom("#CCCCCC");
             _defaultActiveTabBackground = isDarkTheme ? (SolidColorBrush)new BrushConverter().ConvertFrom("#222933") : Brushes.White;

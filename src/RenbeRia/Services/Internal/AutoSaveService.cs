@@ -1153,7 +1153,7 @@ namespace RenbeRia.Services.Internal
                             var linkedDoc = typeGroup.FirstOrDefault()?.GetLinkDocument();
                             if (linkedDoc is null) continue;
 
-                            info.LineFilePathNames.Add(linkedDoc.PathName);
+                            info.LinkFilePathNames.Add(linkedDoc.PathName);
                         }
                         catch
                         {
@@ -1436,12 +1436,12 @@ namespace RenbeRia.Services.Internal
                     hasMove = true;
 
                 // при закрытии собран список связанных файлов — переносим и их папки *_backup
-                foreach (var inLine in docInfo.LineFilePathNames)
+                foreach (var linkPath in docInfo.LinkFilePathNames)
                 {
-                    var linedDirectory = new FileInfo(inLine).DirectoryName;
-                    if (string.IsNullOrEmpty(linedDirectory))
+                    var linkDirectory = new FileInfo(linkPath).DirectoryName;
+                    if (string.IsNullOrEmpty(linkDirectory))
                         continue;
-                    if (MoveBackupFolderToDirectory(Path.GetFileNameWithoutExtension(inLine), linedDirectory, backupDirectory))
+                    if (MoveBackupFolderToDirectory(Path.GetFileNameWithoutExtension(linkPath), linkDirectory, backupDirectory))
                         hasMove = true;
                 }
 
