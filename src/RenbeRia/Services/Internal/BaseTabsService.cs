@@ -28,8 +28,8 @@ internal abstract class BaseTabsService
 
     protected IEnumerable<MultiRowDocumentPaneTabPanel> GetMultiRowDocumentPaneTabPanels()
     {
-        var mainWindow = GetDockingManager();
-        return mainWindow?.FindVisualChildren<MultiRowDocumentPaneTabPanel>() ??
+        var dockingManager = GetDockingManager();
+        return dockingManager?.FindVisualChildren<MultiRowDocumentPaneTabPanel>() ??
                Array.Empty<MultiRowDocumentPaneTabPanel>();
     }
 
@@ -61,8 +61,8 @@ internal abstract class BaseTabsService
 
         try
         {
-            var layOutDocument = (LayoutDocument)tab.Content;
-            var control = (UIFramework.MFCMDIChildFrameControl)layOutDocument.Content;
+            var layoutDocument = (LayoutDocument)tab.Content;
+            var control = (UIFramework.MFCMDIChildFrameControl)layoutDocument.Content;
             
             var host = (UIFramework.MFCMDIFrameHost)control.Content;
             var documentPointer = host.document;

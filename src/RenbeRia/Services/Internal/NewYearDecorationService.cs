@@ -58,10 +58,10 @@ namespace RenbeRia.Services.Internal
             var dtNow = DateTime.Now;
             var year = dtNow.Year;
             var startDate = new DateTime(year, 12, 25);
-            var startDateS = new DateTime(year + 1, 1, 7);
+            var endDate = new DateTime(year + 1, 1, 7);
             if (dtNow.Month == 1 && dtNow.Day <= 7)
                 startDate = new DateTime(year - 1, 12, 25);
-            if (dtNow < startDate || dtNow > startDateS)
+            if (dtNow < startDate || dtNow > endDate)
                 return false;
             return true;
         }
@@ -94,11 +94,11 @@ namespace RenbeRia.Services.Internal
         {
             try
             {
-                foreach (var itemsPresenter in GetRibbonPanelGrids())
+                foreach (var panelGrid in GetRibbonPanelGrids())
                 {
-                    foreach (var snowfall in itemsPresenter.Children.OfType<Snowfall>().ToList())
+                    foreach (var snowfall in panelGrid.Children.OfType<Snowfall>().ToList())
                     {
-                        itemsPresenter.Children.Remove(snowfall);
+                        panelGrid.Children.Remove(snowfall);
                     }
                 }
             }
@@ -114,9 +114,9 @@ namespace RenbeRia.Services.Internal
         {
             try
             {
-                foreach (var itemsPresenter in GetRibbonPanelGrids())
+                foreach (var panelGrid in GetRibbonPanelGrids())
                 {
-                    itemsPresenter.Children.Add(GetNewSnowfall());
+                    panelGrid.Children.Add(GetNewSnowfall());
                 }
             }
             catch (Exception)
@@ -152,8 +152,8 @@ namespace RenbeRia.Services.Internal
 
         private void SwitchLargeIcon(RibbonItem ribbonItem, bool setDefault)
         {
-            var i = ribbonItem.LargeImage;
-            if (i == null)
+            var largeImage = ribbonItem.LargeImage;
+            if (largeImage == null)
                 return;
 
             try
@@ -179,13 +179,13 @@ namespace RenbeRia.Services.Internal
             }
             catch
             {
-                ribbonItem.LargeImage = i;
+                ribbonItem.LargeImage = largeImage;
             }
         }
 
         private Snowfall GetNewSnowfall()
         {
-            var snowfall = new Snowfall
+            return new Snowfall
             {
                 Fill = IsDarkTheme() ? Brushes.White : new SolidColorBrush(Color.FromRgb(25, 160, 255)),
                 EmissionRate = 1,
@@ -195,7 +195,6 @@ namespace RenbeRia.Services.Internal
                 ScaleFactor = 0.3,
                 Visibility = Visibility.Visible
             };
-            return snowfall;
         }
 
         private IEnumerable<Grid> GetRibbonPanelGrids()
@@ -211,14 +210,14 @@ namespace RenbeRia.Services.Internal
                 {
                     foreach (var grid in itemsPresenter.FindVisualChildren<Grid>())
                     {
-                        if (MyGrid(grid))
+                        if (IsRibbonPanelGrid(grid))
                             yield return grid;
                     }
                 }
             }
         }
 
-        private bool MyGrid(Grid grid)
+        private bool IsRibbonPanelGrid(Grid grid)
         {
             if (grid.Parent != null)
                 return false;

@@ -133,9 +133,9 @@ namespace RenbeRia.Services.Internal
                 // Если задано хотя бы одно значение, то для значений, которые не удалось распарсить
                 // или которые вне допустимого диапазона, флаг использования сбрасывается
                 var valueFromFile = ModPlusAPI.OrganizationConfigFile.GetValue("SaveNotifierService", "GreenNotifierInterval");
-                var greenValid = false;
-                var orangeValid = false;
-                var redValid = false;
+                var greenIntervalError = false;
+                var orangeIntervalError = false;
+                var redIntervalError = false;
                 if (!string.IsNullOrEmpty(valueFromFile) &&
                     int.TryParse(valueFromFile, out var value) &&
                     value >= MinimumAllowedInterval &&
@@ -147,7 +147,7 @@ namespace RenbeRia.Services.Internal
                     anySet = true;
                 }
                 else
-                    greenValid = true;
+                    greenIntervalError = true;
 
                 valueFromFile = ModPlusAPI.OrganizationConfigFile.GetValue("SaveNotifierService", "OrangeNotifierInterval");
                 if (!string.IsNullOrEmpty(valueFromFile) &&
@@ -161,7 +161,7 @@ namespace RenbeRia.Services.Internal
                     anySet = true;
                 }
                 else
-                    orangeValid = true;
+                    orangeIntervalError = true;
 
                 valueFromFile = ModPlusAPI.OrganizationConfigFile.GetValue("SaveNotifierService", "RedNotifierInterval");
                 if (!string.IsNullOrEmpty(valueFromFile) &&
@@ -175,17 +175,17 @@ namespace RenbeRia.Services.Internal
                     anySet = true;
                 }
                 else
-                    redValid = true;
+                    redIntervalError = true;
 
                 if (anySet)
                 {
                     settings.IsSetByOrganizationSettings = true;
 
-                    if (greenValid)
+                    if (greenIntervalError)
                         settings.UseGreenNotifier = false;
-                    if (orangeValid)
+                    if (orangeIntervalError)
                         settings.UseOrangeNotifier = false;
-                    if (redValid)
+                    if (redIntervalError)
                         settings.UseRedNotifier = false;
 
                     _logger.Info("Настройки заданы настройками организации", nameof(LoadSettings));
