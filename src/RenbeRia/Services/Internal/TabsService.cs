@@ -217,18 +217,18 @@ namespace RenbeRia.Services.Internal
             {
                 #region Multi-row
 
-                string s = XamlWriter.Save(_documentPaneControlSourceStyle);
+                string styleXaml = XamlWriter.Save(_documentPaneControlSourceStyle);
 
-                XElement original = XElement.Parse(s);
+                XElement original = XElement.Parse(styleXaml);
                 original.SetAttributeValue(XNamespace.Xmlns + "mpcontrols", "clr-namespace:RenbeRia.Services.Internal;assembly=RenbeRia_2024");
                 var hiddenButton = original.Descendants().FirstOrDefault(e => e.Attribute("Name")?.Value == "mMenuDropDownButton");
                 hiddenButton?.SetAttributeValue("Visibility", "Collapsed");
-                s = original.ToString();
-                s = s.Replace("xcad:DocumentPaneTabPanel", "mpcontrols:MultiRowDocumentPaneTabPanel");
-                string s1 = s.Replace("#663C3C3C", "#66F5F5F5");
-                s = s.Replace("#66F5F5F5", "#663C3C3C");
+                styleXaml = original.ToString();
+                styleXaml = styleXaml.Replace("xcad:DocumentPaneTabPanel", "mpcontrols:MultiRowDocumentPaneTabPanel");
+                string darkStyleXaml = styleXaml.Replace("#663C3C3C", "#66F5F5F5");
+                styleXaml = styleXaml.Replace("#66F5F5F5", "#663C3C3C");
 
-                var multiRowLight = (Style)XamlReader.Parse(s);
+                var multiRowLight = (Style)XamlReader.Parse(styleXaml);
                 _documentPaneControlMultiRowLightStyle = new Style(typeof(LayoutDocumentPaneControl))
                 {
                     BasedOn = _documentPaneControlSourceStyle,
@@ -244,7 +244,7 @@ namespace RenbeRia.Services.Internal
                     _documentPaneControlMultiRowLightStyle.Setters.Add(new Setter(setter.Property, value, setter.TargetName));
                 }
 
-                var multiRowDark = (Style)XamlReader.Parse(s1);
+                var multiRowDark = (Style)XamlReader.Parse(darkStyleXaml);
                 _documentPaneControlMultiRowDarkStyle = new Style(typeof(LayoutDocumentPaneControl))
                 {
                     BasedOn = _documentPaneControlSourceStyle,
@@ -449,8 +449,8 @@ namespace RenbeRia.Services.Internal
                 }
                 else
                 {
-                    if (collectionView is ListCollectionView { CustomSort: { } })
-                        ((ListCollectionView)collectionView).CustomSort = null;
+                    if (collectionView is ListCollectionView { CustomSort: { } } listCollectionView)
+                        listCollectionView.CustomSort = null;
 
                     if (collectionView.SortDescriptions.Contains(_sortDescription))
                     {
@@ -804,8 +804,8 @@ namespace RenbeRia.Services.Internal
                             // Сохранить и закрыть все
                             try
                             {
-                                var closeWithoutSavingCurrentMenuItem = new MenuItem { Header = Language.GetItem(RevitDlls, "tcm12") };
-                                closeWithoutSavingCurrentMenuItem.Click += (_, _) => SafeExecute.Execute(() =>
+                                var saveAndCloseAllMenuItem = new MenuItem { Header = Language.GetItem(RevitDlls, "tcm12") };
+                                saveAndCloseAllMenuItem.Click += (_, _) => SafeExecute.Execute(() =>
                                 {
                                     Document activeDocument = UiApplication.ActiveUIDocument.Document;
                                     foreach (Document doc in UiApplication.Application.Documents.OfType<Document>().ToList())
@@ -817,7 +817,7 @@ namespace RenbeRia.Services.Internal
 
                                     UiApplication.PostCommand(RevitCommandId.LookupPostableCommandId(PostableCommand.CloseInactiveViews));
                                 });
-                                contextMenu.Items.Add(closeWithoutSavingCurrentMenuItem);
+                                contextMenu.Items.Add(saveAndCloseAllMenuItem);
                             }
                             catch
                             {
@@ -827,14 +827,14 @@ namespace RenbeRia.Services.Internal
                             try
                             {
                                 // Сохранить и закрыть все, кроме текущего
-                                MenuItem otherCloseWithoutSavingCurrentMenuItem = new MenuItem { Header = Language.GetItem(RevitDlls, "tcm13") };
+                                MenuItem saveAndCloseOtherMenuItem = new MenuItem { Header = Language.GetItem(RevitDlls, "tcm13") };
 
                                 contextMenu.Opened += (_, _) =>
                                 {
-                                    otherCloseWithoutSavingCurrentMenuItem.IsEnabled = UiApplication.Application.Documents.Size > 1;
+                                    saveAndCloseOtherMenuItem.IsEnabled = UiApplication.Application.Documents.Size > 1;
                                 };
 
-                                otherCloseWithoutSavingCurrentMenuItem.Click += (_, _) => SafeExecute.Execute(() =>
+                                saveAndCloseOtherMenuItem.Click += (_, _) => SafeExecute.Execute(() =>
                                 {
                                     Document activeDocument = UiApplication.ActiveUIDocument.Document;
                                     foreach (Document doc in UiApplication.Application.Documents.OfType<Document>().ToList())
@@ -844,7 +844,7 @@ namespace RenbeRia.Services.Internal
                                         new UIDocument(doc).SaveAndClose();
                                     }
                                 });
-                                contextMenu.Items.Add(otherCloseWithoutSavingCurrentMenuItem);
+                                contextMenu.Items.Add(saveAndCloseOtherMenuItem);
                             }
                             catch
                             {
@@ -973,18 +973,18 @@ namespace RenbeRia.Services.Internal
                     }
                     else if (!colorizeByViewMask)
                     {
-                        if (!_cachedColorRules.TryGetValue(documentPointer, out ColorRule colorRuleFromConnections))
+                        if (!_cachedColorRules.TryGetValue(documentPointer, out ColorRule documentColorRule))
                         {
                             // Берём первое цветовое правило, которое ещё не используется другими документами
-                            colorRuleFromConnections = selectedColorizeScheme.ColorRules.FirstOrDefault(r => !_cachedColorRules.Any(c => c.Value.Match(r)));
-                            if (colorRuleFromConnections != null)
+                            documentColorRule = selectedColorizeScheme.ColorRules.FirstOrDefault(r => !_cachedColorRules.Any(c => c.Value.Match(r)));
+                            if (documentColorRule != null)
                             {
                                 // Запись в кэше цветового правила для найденного документа
-                                _cachedColorRules[documentPointer] = colorRuleFromConnections;
+                                _cachedColorRules[documentPointer] = documentColorRule;
                             }
                         }
 
-                        colorRule = colorRuleFromConnections;
+                        colorRule = documentColorRule;
                     }
 
                     // Перебор всех панелей с документами
@@ -1162,13 +1162,13 @@ namespace RenbeRia.Services.Internal
             {
                 style = new Style(typeof(TabItem), _originalTabItemStyle);
 
-                style.Setters.Add(new Setter(FrameworkElement.HeightProperty, (double)20));
+                style.Setters.Add(new Setter(FrameworkElement.HeightProperty, 20d));
                 style.Setters.Add(new Setter(UIElement.OpacityProperty, inactiveOpacity));
                 style.Setters.Add(new Setter(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Bottom));
 
                 var trigger = new Trigger { Property = TabItem.IsSelectedProperty, Value = true };
-                trigger.Setters.Add(new Setter(FrameworkElement.HeightProperty, resizeActiveTab ? (double)26 : (double)20));
-                trigger.Setters.Add(new Setter(UIElement.OpacityProperty, (double)1));
+                trigger.Setters.Add(new Setter(FrameworkElement.HeightProperty, resizeActiveTab ? 26d : 20d));
+                trigger.Setters.Add(new Setter(UIElement.OpacityProperty, 1d));
                 style.Triggers.Add(trigger);
 
                 _tabSizeStyleCache[key] = style;
@@ -1309,9 +1309,9 @@ namespace RenbeRia.Services.Internal
                 return;
 
             // Дочерний элемент вкладки, который отвечает за закрытие
-            var mClose = GetCloseButton(tabItem);
-            if (mClose != null)
-                _tabCloseButtonDefaultStyle = mClose.Style;
+            var closeButton = GetCloseButton(tabItem);
+            if (closeButton != null)
+                _tabCloseButtonDefaultStyle = closeButton.Style;
         }
 
         // Активная вкладка - цвет фона в зависимости от темы Revit
