@@ -119,10 +119,10 @@ namespace RenbeRia.Services.Internal
             if (document.IsLinked) return NotApplicableReason.Linked;
             if (string.IsNullOrEmpty(document.Title)) return NotApplicableReason.Untitled;
             if (document.IsReadOnly || document.IsReadOnlyFile) return NotApplicableReason.ReadOnly;
-            var isFamilyDocument = document.IsFamilyDocument
+            var isMatchingType = document.IsFamilyDocument
                 ? AutosaveDocument is AutosaveDocument.Family or AutosaveDocument.ProjectAndFamily
                 : AutosaveDocument is AutosaveDocument.Project or AutosaveDocument.ProjectAndFamily;
-            return isFamilyDocument ? NotApplicableReason.None : NotApplicableReason.TypeMismatch;
+            return isMatchingType ? NotApplicableReason.None : NotApplicableReason.TypeMismatch;
         }
 
         /// <summary>
@@ -599,7 +599,7 @@ namespace RenbeRia.Services.Internal
             IsEnabledChangeBackupDirectory = true;
 
             if (!OrganizationConfigFile.Exists) return;
-            var isFindedSettings = false;
+            var hasOrganizationSettings = false;
             string val = OrganizationConfigFile.GetValue("AutoSaveService", "IsEnabledAutosave");
             if (!string.IsNullOrEmpty(val)
                 && bool.TryParse(val, out bool boolVal))
@@ -607,7 +607,7 @@ namespace RenbeRia.Services.Internal
                 IsVisibleMessageAboutOrganizationSettings = true;
                 IsEnabledChangeIsEnabledAutosave = false;
                 _isEnabledAutosave = boolVal;
-                isFindedSettings = true;
+                hasOrganizationSettings = true;
             }
 
             val = OrganizationConfigFile.GetValue("AutoSaveService", "AutosaveDocument");
@@ -617,7 +617,7 @@ namespace RenbeRia.Services.Internal
                 IsVisibleMessageAboutOrganizationSettings = true;
                 IsEnabledChangeAutosaveDocument = false;
                 _autosaveDocument = enumVal;
-                isFindedSettings = true;
+                hasOrganizationSettings = true;
             }
 
             val = OrganizationConfigFile.GetValue("AutoSaveService", "Interval");
@@ -628,7 +628,7 @@ namespace RenbeRia.Services.Internal
                 IsVisibleMessageAboutOrganizationSettings = true;
                 IsEnabledChangeInterval = false;
                 _interval = intVal;
-                isFindedSettings = true;
+                hasOrganizationSettings = true;
             }
 
             val = OrganizationConfigFile.GetValue("AutoSaveService", "RemindIfNotSavedDocument");
@@ -638,7 +638,7 @@ namespace RenbeRia.Services.Internal
                 IsVisibleMessageAboutOrganizationSettings = true;
                 IsEnabledChangeRemindIfNotSaveDocument = false;
                 _remindIfNotSavedDocument = boolVal;
-                isFindedSettings = true;
+                hasOrganizationSettings = true;
             }
 
             val = OrganizationConfigFile.GetValue("AutoSaveService", "MoveBackupFiles");
@@ -648,7 +648,7 @@ namespace RenbeRia.Services.Internal
                 IsVisibleMessageAboutOrganizationSettings = true;
                 IsEnabledChangeMoveBackupFiles = false;
                 _moveBackupFiles = boolVal;
-                isFindedSettings = true;
+                hasOrganizationSettings = true;
             }
 
             val = OrganizationConfigFile.GetValue("AutoSaveService", "MoveBackupFolders");
@@ -658,7 +658,7 @@ namespace RenbeRia.Services.Internal
                 IsVisibleMessageAboutOrganizationSettings = true;
                 IsEnabledChangeMoveBackupFolders = false;
                 _moveBackupFolders = boolVal;
-                isFindedSettings = true;
+                hasOrganizationSettings = true;
             }
 
             val = OrganizationConfigFile.GetValue("AutoSaveService", "BackupsCount");
@@ -669,7 +669,7 @@ namespace RenbeRia.Services.Internal
                 IsVisibleMessageAboutOrganizationSettings = true;
                 IsEnabledChangeBackupsCount = false;
                 _backupsCount = intVal;
-                isFindedSettings = true;
+                hasOrganizationSettings = true;
             }
 
             val = OrganizationConfigFile.GetValue("AutoSaveService", "BackupDirectory");
@@ -683,7 +683,7 @@ namespace RenbeRia.Services.Internal
                     IsVisibleMessageAboutOrganizationSettings = true;
                     IsEnabledChangeBackupDirectory = false;
                     _backupDirectory = dirInfo.FullName;
-                    isFindedSettings = true;
+                    hasOrganizationSettings = true;
                 }
                 else
                 {
@@ -696,7 +696,7 @@ namespace RenbeRia.Services.Internal
                             IsVisibleMessageAboutOrganizationSettings = true;
                             IsEnabledChangeBackupDirectory = false;
                             _backupDirectory = new DirectoryInfo(val).FullName;
-                            isFindedSettings = true;
+                            hasOrganizationSettings = true;
                         }
                         catch
                         {
@@ -706,7 +706,7 @@ namespace RenbeRia.Services.Internal
                 }
             }
 
-            if (isFindedSettings)
+            if (hasOrganizationSettings)
             {
                 AddLogInfo(ModPlusAPI.Language.GetItem(LangItem, "s40"));
             }
@@ -1386,8 +1386,8 @@ namespace RenbeRia.Services.Internal
                 foreach (var backupFile in backupFiles)
                 {
                     j++;
-                    var newIndex = $"{nameWithoutExtension}.{j:D4}{extension}";
-                    File.Move(backupFile, Path.Combine(backupDirectory, newIndex));
+                    var newFileName = $"{nameWithoutExtension}.{j:D4}{extension}";
+                    File.Move(backupFile, Path.Combine(backupDirectory, newFileName));
                 }
 
                 // перемещение архивов в папку BAK
@@ -1395,8 +1395,8 @@ namespace RenbeRia.Services.Internal
                 foreach (var filePath in files)
                 {
                     j++;
-                    var newIndex = $"{nameWithoutExtension}.{j:D4}{extension}";
-                    FileSystem.MoveFile(filePath, Path.Combine(backupDirectory, newIndex), true);
+                    var newFileName = $"{nameWithoutExtension}.{j:D4}{extension}";
+                    FileSystem.MoveFile(filePath, Path.Combine(backupDirectory, newFileName), true);
                 }
 
                 AddLogSuccess(ModPlusAPI.Language.GetItem(LangItem, "sl2"), pathName);
@@ -1661,7 +1661,7 @@ namespace RenbeRia.Services.Internal
         /// </summary>
         private int MigrateLegacyLogFiles()
         {
-            var migrated = 0;
+            var deleted = 0;
             try
             {
                 var logger = GetLogger();
@@ -1693,14 +1693,14 @@ namespace RenbeRia.Services.Internal
                         if (string.IsNullOrEmpty(name) || !name.All(char.IsDigit)) continue;
                         if (File.GetLastWriteTime(f) >= cutoffLegacy) continue; // свежий — возможно открыт
                         File.Delete(f);
-                        migrated++;
+                        deleted++;
                     }
                     catch (Exception) { }
                 }
             }
             catch (Exception) { }
 
-            return migrated;
+            return deleted;
         }
 
         private string GetBackupDirectory(string revitFileFullPath)
