@@ -82,7 +82,7 @@ namespace RenbeRia.Services.Internal
                 Enums.BuiltInCommand.SelectByLevel => new SelectElementsByLevelCommandHandler(),
                 Enums.BuiltInCommand.FindInserts => new FindInsertsCommandHandler(),
                 Enums.BuiltInCommand.SelectSpatialBoundaries => new SelectSpatialBoundariesCommandHandler(),
-                Enums.BuiltInCommand.SetVolumeOfInterest => new SetVolumeOfIntersetCommandHandler(),
+                Enums.BuiltInCommand.SetVolumeOfInterest => new SetVolumeOfInterestCommandHandler(),
                 Enums.BuiltInCommand.SelectElementAnnotations => new SelectElementAnnotationsCommandHandler(),
                 Enums.BuiltInCommand.AddSharedNestedToAssembly => new AddSharedNestedToAssemblyCommandHandler(),
                 _ => throw new ArgumentOutOfRangeException(nameof(builtInCommand), builtInCommand, null)
@@ -352,7 +352,7 @@ namespace RenbeRia.Services.Internal
                         if (Matcher.ShouldCreateButton(Enums.BuiltInCommand.SelectSpatialBoundaries))
                             ribbonPanelSource.Items.Add(AddButton_SelectSpatialBoundaries());
                         if (Matcher.ShouldCreateButton(Enums.BuiltInCommand.SetVolumeOfInterest))
-                            ribbonPanelSource.Items.Add(AddButton_SetVolumeOfInterset());
+                            ribbonPanelSource.Items.Add(AddButton_SetVolumeOfInterest());
                         if (Matcher.ShouldCreateButton(Enums.BuiltInCommand.SelectElementAnnotations))
                             ribbonPanelSource.Items.Add(AddButton_SelectElementAnnotations());
 
@@ -439,7 +439,7 @@ namespace RenbeRia.Services.Internal
 
         private static RibbonButton GetButtonBase(Enums.BuiltInCommand builtInCommand)
         {
-            var ribbonButton = new RibbonButton
+            return new RibbonButton
             {
                 Orientation = System.Windows.Controls.Orientation.Vertical,
                 Size = RibbonItemSize.Large,
@@ -455,7 +455,6 @@ namespace RenbeRia.Services.Internal
                 Image = GetSmallIcon(builtInCommand),
                 LargeImage = GetLargeIcon(builtInCommand)
             };
-            return ribbonButton;
         }
 
         private static RibbonButton AddButton_OpenView()
@@ -717,7 +716,7 @@ namespace RenbeRia.Services.Internal
             return ribbonButton;
         }
 
-        private static RibbonButton AddButton_SetVolumeOfInterset()
+        private static RibbonButton AddButton_SetVolumeOfInterest()
         {
             var ribbonButton = GetButtonBase(Enums.BuiltInCommand.SetVolumeOfInterest);
             ribbonButton.Id = "MODPLUS_SET_VOLUME_OF_INTEREST";
@@ -931,9 +930,9 @@ namespace RenbeRia.Services.Internal
         {
             try
             {
-                var allLines = File.ReadAllText(filePath);
-                var newLines = allLines.Replace("BuilIn", "BuiltIn");
-                File.WriteAllText(filePath, newLines);
+                var text = File.ReadAllText(filePath);
+                var fixedText = text.Replace("BuilIn", "BuiltIn");
+                File.WriteAllText(filePath, fixedText);
             }
             catch
             {
@@ -1016,8 +1015,8 @@ namespace RenbeRia.Services.Internal
                     matcher.Match(Enums.BuiltInCommand.SelectSpatialBoundaries);
 
                 if (matcher.IsPending(Enums.BuiltInCommand.SelectFamilyComponents) &&
-                    element is FamilyInstance { } familyInstance1 &&
-                    familyInstance1.GetSubComponentIds().Any())
+                    element is FamilyInstance { } componentsOwner &&
+                    componentsOwner.GetSubComponentIds().Any())
                     matcher.Match(Enums.BuiltInCommand.SelectFamilyComponents);
 
                 if (matcher.IsPending(Enums.BuiltInCommand.SelectParentFamily) &&
@@ -1826,7 +1825,7 @@ namespace RenbeRia.Services.Internal
             }
         }
 
-        private class SetVolumeOfIntersetCommandHandler : ExtCommand
+        private class SetVolumeOfInterestCommandHandler : ExtCommand
         {
             public override void Execute()
             {
@@ -2017,10 +2016,10 @@ namespace RenbeRia.Services.Internal
 
             public static bool IsReloadableLink(Element element)
             {
-                return element is RevitLinkInstance or ImageInstance or ImportInstance { IsLinked: true } ? true : false;
+                return element is RevitLinkInstance or ImageInstance or ImportInstance { IsLinked: true };
             }
 
-            public static bool IsUnloadableLink(Element element) => element is RevitLinkInstance or ImageInstance ? true : false;
+            public static bool IsUnloadableLink(Element element) => element is RevitLinkInstance or ImageInstance;
 
             public static bool WithHost(Element element)
             {
@@ -2056,11 +2055,9 @@ namespace RenbeRia.Services.Internal
 
             public static bool IsViewer(Element element, out View view)
             {
-                View v;
-                if (element.Category.Is(BuiltInCategory.OST_Viewers) && (v = element.GetDependentElements(ViewsFilter)
+                if (element.Category.Is(BuiltInCategory.OST_Viewers) && (view = element.GetDependentElements(ViewsFilter)
                     .Select(element.Document.GetElement).OfType<View>().FirstOrDefault()) != null)
                 {
-                    view = v;
                     return true;
                 }
 
@@ -2089,7 +2086,7 @@ namespace RenbeRia.Services.Internal
                     foreach (var elementId in rebarHostData.GetRebarsInHost().Select(e => e.Id))
                     {
                         var curElement = element.Document.GetElement(elementId);
-                        if (curElement is Rebar rebar1 && rebar1.GetHostId() != element.Id)
+                        if (curElement is Rebar rebar && rebar.GetHostId() != element.Id)
                         {
                             continue;
                         }
