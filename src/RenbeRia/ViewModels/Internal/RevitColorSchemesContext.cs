@@ -96,7 +96,7 @@ namespace RenbeRia.ViewModels.Internal
             })
         );
 
-        public ICommand RenameShameCommand =>
+        public ICommand RenameSchemeCommand =>
         new AsyncCommand<ModPlusWindow>(win =>
             SafeExecute.ExecuteAsync(async () =>
             {
