@@ -673,7 +673,7 @@ namespace RenbeRia.App
                     RebuildFavoritesPanel(updateChangeableMenu: false);
 
                     // При первом обращении к вкладке выбираем заранее определенное в конфигурации значение
-                    string saved = UserConfigFile.GetValue(TabHeaderModeConfigSection, "ChangeableMenuName");
+                    string saved = UserConfigFile.GetValue(ConfigSection, "ChangeableMenuName");
                     IList<ComboBoxMember> members = _changeableMenuComboBox.GetItems();
                     ComboBoxMember target = members.FirstOrDefault(i => i.Name == saved);
                     if (target != null)
@@ -1313,7 +1313,7 @@ namespace RenbeRia.App
             {
                 // После перестроения еще раз вызываю для исключения ошибок
                 // Не использовать фиксированный пункт!
-                string name = UserConfigFile.GetValue(TabHeaderModeConfigSection, "ChangeableMenuName");
+                string name = UserConfigFile.GetValue(ConfigSection, "ChangeableMenuName");
                 if (string.IsNullOrEmpty(name))
                     name = "All";
 
@@ -1807,7 +1807,7 @@ namespace RenbeRia.App
             try
             {
                 ChangePanelsVisibility(e.NewValue.Name);
-                UserConfigFile.SetValue(TabHeaderModeConfigSection, "ChangeableMenuName", e.NewValue.Name, true);
+                UserConfigFile.SetValue(ConfigSection, "ChangeableMenuName", e.NewValue.Name, true);
                 ModPlus.InvokeSwitchableMenuChanged();
             }
             catch (Exception exception)
@@ -2774,7 +2774,7 @@ namespace RenbeRia.App
         }
 
         private const string TabIconTag = "ModPlus.RibbonTabIcon";
-        private const string TabHeaderModeConfigSection = "Revit";
+        private const string ConfigSection = "Revit";
         private const string TabHeaderModeConfigKey = "RibbonTabHeaderMode";
         private const double TabIconWidth = 16;
         private const double TabIconTitleGap = 4;
@@ -2804,7 +2804,7 @@ namespace RenbeRia.App
             set
             {
                 _tabHeaderMode = value;
-                UserConfigFile.SetValue(TabHeaderModeConfigSection, TabHeaderModeConfigKey, value.ToString(), true);
+                UserConfigFile.SetValue(ConfigSection, TabHeaderModeConfigKey, value.ToString(), true);
             }
         }
 
@@ -2814,7 +2814,7 @@ namespace RenbeRia.App
 
         private static TabHeaderMode ReadTabHeaderMode()
         {
-            string value = UserConfigFile.GetValue(TabHeaderModeConfigSection, TabHeaderModeConfigKey);
+            string value = UserConfigFile.GetValue(ConfigSection, TabHeaderModeConfigKey);
             return Enum.TryParse(value, out TabHeaderMode mode) && Enum.IsDefined(typeof(TabHeaderMode), mode)
                 ? mode
                 : TabHeaderMode.IconAndTitle;
