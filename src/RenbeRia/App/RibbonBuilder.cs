@@ -2407,7 +2407,7 @@ namespace RenbeRia.App
         {
             string[] tokens = query.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             var items = new List<(PluginSearchItem Item, int Rank)>();
-            var founded = new HashSet<string>(StringComparer.Ordinal);
+            var foundIds = new HashSet<string>(StringComparer.Ordinal);
             var hiddenPanelNames = new HashSet<string>(
                 GetModPlusRibbonPanels()
                     .Where(p => !p.IsVisible)
@@ -2421,7 +2421,7 @@ namespace RenbeRia.App
                     foreach (RibbonCommand command in panel.Commands)
                     {
                         RibbonCommandItem rci = command.RibbonCommandItem;
-                        if (rci?.CommandHandler == null || !founded.Add(rci.Id))
+                        if (rci?.CommandHandler == null || !foundIds.Add(rci.Id))
                             continue;
 
                         string title = command.Text ?? string.Empty;

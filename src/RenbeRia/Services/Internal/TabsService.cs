@@ -713,8 +713,8 @@ namespace RenbeRia.Services.Internal
                             // Закрыть все виды
                             try
                             {
-                                var closeOtherViewsMenuItem = new MenuItem { Header = Language.GetItem(RevitDlls, "tcm9") };
-                                closeOtherViewsMenuItem.Click += (_, _) => SafeExecute.Execute(() =>
+                                var closeAllViewsMenuItem = new MenuItem { Header = Language.GetItem(RevitDlls, "tcm9") };
+                                closeAllViewsMenuItem.Click += (_, _) => SafeExecute.Execute(() =>
                                 {
                                     ElementId currentViewId = activeGraphicalView.Id;
                                     foreach (UIView item in uiDocument.GetOpenUIViews())
@@ -737,7 +737,7 @@ namespace RenbeRia.Services.Internal
                                         button.Command.Execute(null);
                                     }
                                 });
-                                contextMenu.Items.Add(closeOtherViewsMenuItem);
+                                contextMenu.Items.Add(closeAllViewsMenuItem);
                             }
                             catch
                             {
